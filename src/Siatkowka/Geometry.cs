@@ -9,7 +9,7 @@ namespace Siatkowka
     /// Normalne wierzchołków są analityczne, dlatego podajemy je bezpośrednio, zamiast – jak Unity –
     /// wyprowadzać je ze ścian.
     /// </summary>
-    public class Geometry
+    public class Geo
     {
         /// <summary>
         /// These four lists run in parallel: index i in Vertices, Normals and Uvs describes one
@@ -19,11 +19,12 @@ namespace Siatkowka
         public readonly List<Vector3> Normals = new List<Vector3>();
         public readonly List<Vector2> Uvs = new List<Vector2>();
         public readonly List<int> Indices = new List<int>();
+        public List<Vector3> V => Vertices; public List<Vector3> N => Normals; public List<Vector2> UV => Uvs; public List<int> I => Indices;
 
         public int Add(Vector3 v, Vector3 n, Vector2 uv) { Vertices.Add(v); Normals.Add(n); Uvs.Add(uv); return Vertices.Count - 1; }
 
         // ---------------- Kapsuła: CapsuleGeometry(r, length, capSeg, radSeg) ----------------
-        public static Geometry Capsule(float r, float length, int capSeg = 4, int radSeg = 8)
+        public static Geo Capsule(float r, float length, int capSeg = 4, int radSeg = 8)
         {
             // The profile has two quarter arcs: the bottom one runs from −π/2 to 0 around y =
             // −length/2, and the top one runs from 0 to π/2 around y = +length/2. The straight
@@ -46,9 +47,9 @@ namespace Siatkowka
         }
 
         // ---------------- Lathe – obrót profilu wokół osi Y ----------------
-        static Geometry Lathe(List<float> px, List<float> py, List<float> nx, List<float> ny, int segments)
+        static Geo Lathe(List<float> px, List<float> py, List<float> nx, List<float> ny, int segments)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             int n = px.Count;
             for (int s = 0; s <= segments; s++)
             {
@@ -72,9 +73,9 @@ namespace Siatkowka
         }
 
         // ---------------- CylinderGeometry(rTop, rBottom, h, radSeg), jeden segment wysokości ----------------
-        public static Geometry Cylinder(float rTop, float rBottom, float h, int radSeg = 8, bool openEnded = false)
+        public static Geo Cylinder(float rTop, float rBottom, float h, int radSeg = 8, bool openEnded = false)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             // This is the Y part of the side normal before normalising. Example: rTop 0, rBottom 1
             // and h 2 give (sin, 0.5, cos) normalised.
             float slant = (rBottom - rTop) / h;
@@ -118,11 +119,11 @@ namespace Siatkowka
         }
 
         // ---------------- SphereGeometry ----------------
-        public static Geometry Sphere(float r, int wSeg = 16, int hSeg = 12,
+        public static Geo Sphere(float r, int wSeg = 16, int hSeg = 12,
                                  float phiStart = 0, float phiLength = 2 * Mathf.PI,
                                  float thetaStart = 0, float thetaLength = Mathf.PI)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             // Used only to tell whether the last row reaches the bottom pole.
             float thetaEnd = Mathf.Min(thetaStart + thetaLength, Mathf.PI);
             int[,] idx = new int[hSeg + 1, wSeg + 1];
@@ -151,9 +152,9 @@ namespace Siatkowka
         }
 
         // ---------------- TorusGeometry(R, tube, radSeg, tubSeg) ----------------
-        public static Geometry Torus(float R, float tube, int radSeg = 12, int tubSeg = 48)
+        public static Geo Torus(float R, float tube, int radSeg = 12, int tubSeg = 48)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             for (int j = 0; j <= radSeg; j++)
                 for (int i = 0; i <= tubSeg; i++)
                 {
@@ -180,9 +181,9 @@ namespace Siatkowka
         }
 
         // ---------------- PlaneGeometry(w, h) ----------------
-        public static Geometry Plane(float w, float h)
+        public static Geo Plane(float w, float h)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             Vector3 n = new Vector3(0, 0, 1);
             g.Add(new Vector3(-w / 2, h / 2, 0), n, new Vector2(0, 1));
             g.Add(new Vector3(w / 2, h / 2, 0), n, new Vector2(1, 1));
@@ -194,9 +195,9 @@ namespace Siatkowka
         }
 
         // ---------------- RingGeometry(inner, outer, radSeg = 40) ----------------
-        public static Geometry Ring(float inner, float outer, int seg = 40)
+        public static Geo Ring(float inner, float outer, int seg = 40)
         {
-            Geometry g = new Geometry();
+            Geo g = new Geo();
             Vector3 n = new Vector3(0, 0, 1);
             for (int i = 0; i <= seg; i++)
             {
@@ -218,7 +219,7 @@ namespace Siatkowka
         /// Works in place and returns this for chaining. Normals stay as they are, because moving a
         /// shape does not change them.
         /// </summary>
-        public Geometry Translate(float x, float y, float z)
+        public Geo Translate(float x, float y, float z)
         {
             Vector3 d = new Vector3(x, y, z);
             for (int i = 0; i < Vertices.Count; i++) Vertices[i] = Vertices[i] + d;
@@ -226,19 +227,19 @@ namespace Siatkowka
         }
 
         /// <summary>Obrót geometrii: wierzchołków i normalnych.</summary>
-        public Geometry RotateX(float a) { return Rotate(ThreeJsHelpers.XYZ(a, 0, 0)); }
+        public Geo RotateX(float a) { return Rotate(Js.XYZ(a, 0, 0)); }
 
-        public Geometry RotateY(float a) { return Rotate(ThreeJsHelpers.XYZ(0, a, 0)); }
-        public Geometry RotateZ(float a) { return Rotate(ThreeJsHelpers.XYZ(0, 0, a)); }
+        public Geo RotateY(float a) { return Rotate(Js.XYZ(0, a, 0)); }
+        public Geo RotateZ(float a) { return Rotate(Js.XYZ(0, 0, a)); }
 
-        Geometry Rotate(Quaternion q)
+        Geo Rotate(Quaternion q)
         {
             // Rotation keeps normals at unit length, so they are not normalised again.
             for (int i = 0; i < Vertices.Count; i++) { Vertices[i] = q * Vertices[i]; Normals[i] = q * Normals[i]; }
             return this;
         }
 
-        public Geometry Scale(float x, float y, float z)
+        public Geo Scale(float x, float y, float z)
         {
             for (int i = 0; i < Vertices.Count; i++)
             {
@@ -251,10 +252,10 @@ namespace Siatkowka
             return this;
         }
 
-        public static Geometry Merge(params Geometry[] parts)
+        public static Geo Merge(params Geo[] parts)
         {
-            Geometry g = new Geometry();
-            foreach (Geometry p in parts)
+            Geo g = new Geo();
+            foreach (Geo p in parts)
             {
                 // off moves each part's indices past the vertices already merged.
                 int off = g.Vertices.Count;

@@ -357,7 +357,7 @@ namespace Siatkowka {
 		void StartReplay() {
 			// A false return means no replay can play, so nothing else changes state.
 			if (!recorder.Start(3.6f, 0.45f, float.PositiveInfinity)) return;
-			net.SendReplay("normal");
+			net.SendReplay("normal", null);
 			director.over = "replay";
 			director.replayFocus = recorder.focus;
 			// The landing mark is replayed only if the landing falls inside the recorded window;
@@ -460,7 +460,7 @@ namespace Siatkowka {
 				// 160, and 320 is used when the platform reports 0, so 320 dpi gives 5.6/320 =
 				// 0.0175 m per pixel.
 				float scale = 5.6f / Mathf.Max(160, Screen.dpi > 0 ? Screen.dpi : 320);
-				Vector3 p = Cfg.ToWorld(opp.side, 4.5f) + rgt * (input.aimDrag.x * scale) - fwd * (input.aimDrag.y * scale);
+				Vector3 p = Cfg.ToWorld(opp.side, 4.5f, 0) + rgt * (input.aimDrag.x * scale) - fwd * (input.aimDrag.y * scale);
 				// The touch aim is clamped to ±14 on x and ±9 on z, which is wider than one court
 				// half; ClampAim is not applied on this path.
 				m.aim = new Vector3(Cfg.Clamp(p.x, -14, 14), 0, Cfg.Clamp(p.z, -9, 9));

@@ -384,7 +384,7 @@ namespace Siatkowka
                 previewMoves.Update(null, PREVIEW_AT, face, Vector3.zero, "ready", dt, 0f, 0f, true);
                 preview.PlaceMocap(PREVIEW_AT, yaw, 0);
             }
-            else preview.Place(PREVIEW_AT, yaw);
+            else preview.Place(PREVIEW_AT, yaw, 0);
             // kamera kieruje się na głowę zawodnika
             var head = PREVIEW_AT + new Vector3(0, kariera.height / 100f * 0.52f, 0);
             var camAt = head + new Vector3(4.6f, 0.35f, 1.9f);

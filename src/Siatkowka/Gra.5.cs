@@ -20,7 +20,7 @@ public partial class Gra : MonoBehaviour
         // Away arenas cycle through ARENAS[1..] by round. For example, with 4 arenas, round 5
         // gives 1 + 5 % 3 = 3.
         Arena.Def arena = fix.Item3 ? Arena.ARENAS[0] : Arena.ARENAS[1 + kariera.round % (Arena.ARENAS.Length - 1)];
-        StartGame(0, mine.team, opp, arena, -1, new[] { mine.starters, null }, new[] { mine.captain, null });
+        StartGame(0, mine.team, opp, arena, -1, new[] { mine.starters, null }, new[] { mine.libero, null });
         // These flags are set after StartGame, presumably so that any reset inside it cannot clear
         // them; matchXp and the last spike/block then start from zero for this match.
         careerMatch = true;

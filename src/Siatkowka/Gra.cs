@@ -19,7 +19,7 @@ namespace Siatkowka {
     Athlete subOut;
     Player cardPlayer;
     Athlete cardAthlete;
-    (string smash, string free, string block)? card;
+    (string note, string name, string body)? card;
     float cardTimer;
     Trening.Result[] summary;
     int soundSetting = 0;
@@ -80,8 +80,8 @@ namespace Siatkowka {
     int pickHome, pickArena;
     float slowmoAlpha;
     Ev lastSpike;
-    (Vector3 pos, float time, float kmh, float top)? landingNote;
-    (Vector3 pos, float time, float kmh, float top, bool hit)? markReplay;
+    (Vector3 at, float time, float yaw, float stretch)? landingNote;
+    (Vector3 at, float time, float yaw, float stretch, bool seen)? markReplay;
     LineCall pendingLine;
     (LineCall call, bool singlesOutLikely)? lineReplay;
     LineCall verdict;

@@ -17,7 +17,7 @@ namespace Siatkowka
         /// Euler holds radians. Rotation is rebuilt only here, so a direct write to Euler takes
         /// effect only after Apply.
         /// </summary>
-        public void Apply() { Transform.localRotation = yxz ? ThreeJsHelpers.YXZ(Euler.x, Euler.y, Euler.z) : ThreeJsHelpers.XYZ(Euler.x, Euler.y, Euler.z); }
+        public void Apply() { Transform.localRotation = yxz ? Js.YXZ(Euler.x, Euler.y, Euler.z) : Js.XYZ(Euler.x, Euler.y, Euler.z); }
 
         /// <summary>Pozycja punktu przy bieżącej pozie, w świecie Three.js (jak
         /// joint.localToWorld(offset)).</summary>
@@ -25,17 +25,17 @@ namespace Siatkowka
         {
             // The local offset goes to world space, then into Root space. This undoes the Z
             // mirror, so the result is in Three.js coordinates.
-            return ThreeJsHelpers.Root.InverseTransformPoint(Transform.TransformPoint(new Vector3(x, y, z)));
+            return Js.Root.InverseTransformPoint(Transform.TransformPoint(new Vector3(x, y, z)));
         }
     }
 
     /// <summary>Statystyki zawodnika.</summary>
     public class Stats
     {
-        public int Attacks, Blocks, rec, Serves, set, Jumps, Speed, pow, Reach, Stamina;
+        public int atk, blk, rec, srv, set, jmp, spd, pow, rea, sta;
         /// <summary>
-        /// Speed, pow, Reach and Stamina are not counted.
+        /// spd, pow, rea and sta are not counted.
         /// </summary>
-        public int Sum { get { return Attacks + Blocks + rec + Serves + set + Jumps; } }
+        public int Sum { get { return atk + blk + rec + srv + set + jmp; } }
     }
 }

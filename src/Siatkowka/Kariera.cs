@@ -134,7 +134,7 @@ public class Kariera
         return log;
     }
 
-    public (TeamDef, List<string>, string) TeamWithMe(TeamDef baseDef)
+    public (TeamDef team, List<string> starters, string libero) TeamWithMe(TeamDef baseDef)
     {
         Player me = ToPlayer();
         List<string> lineup = Teams.AutoLineup(baseDef);
@@ -205,7 +205,7 @@ public class Kariera
     /// </summary>
     public int Place { get { return Sorted.FindIndex(w => w.code == club) + 1; } }
 
-    public (TeamDef, TeamDef, bool) Fixture()
+    public (TeamDef home, TeamDef away, bool) Fixture()
     {
         int me = ClubIndex;
         var pair = Liga.Round(round, season).First(p => p.Item1 == me || p.Item2 == me);
@@ -247,7 +247,7 @@ public class Kariera
         Save();
     }
 
-    public (int, int) SimulateMine()
+    public (int mine, int opp) SimulateMine()
     {
         var (home, away, me) = Fixture();
         var opp = me ? away : home;

@@ -157,10 +157,10 @@ namespace Siatkowka
         /// </summary>
         public int assist = 1;
         /// <summary>
-        /// Null when no charge is under way; the tuple keeps the multiplier, jump flag, plan, key
+        /// Null when no charge is under way; the tuple keeps the start time, holding flag, plan, key
         /// and type together.
         /// </summary>
-        public (float mul, bool jump, Plan p, string key, string type)? charge;
+        public (float at, bool holding, Plan plan, string key, string type)? charge;
         public string serveType = "jump";
         /// <summary>
         /// Default aim point starts five units along x, with zero height and depth.
@@ -171,9 +171,9 @@ namespace Siatkowka
         public string setPick;        // 'me' | pass key (null = attacker choice)
         public string userSetType;    // 'reg'|'fast'|'backrow'|'quick' override
         /// <summary>
-        /// Null unless a set target was chosen by holding; p1 may stay null on its own.
+        /// Null unless a set target was chosen by holding; hold may stay null on its own.
         /// </summary>
-        public (string kind, string pick, float target, float? p1)? setHold; // chose target via HOLD
+        public (string pick, string key, float tDown, float? hold)? setHold; // chose target via HOLD
         /// <summary>
         /// Null when no set target is being previewed; allowed records whether the previewed pick
         /// may be used.

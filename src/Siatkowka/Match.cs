@@ -341,7 +341,7 @@ namespace Siatkowka
             if (flag) P.Teleport(P.side * 24f, 0f, P.yaw);
         }
 
-        public void NewMatch(int ut, int rt = -1)
+        public void NewMatch(int ut = -1, int rt = -1)
         {
             ClearTraining();
             userTeam = ut; remoteTeam = rt;

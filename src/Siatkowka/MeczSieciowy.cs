@@ -195,14 +195,14 @@ namespace Siatkowka
             f[20] = c != null ? Idx(c.controlled) : -1;
             // f[23] is 0 or 1 for the preview side and 2 for "no preview". Apply only reads slots
             // 21-28 when f[23] < 2.
-            var sp = c?.setPreview; f[21] = sp != null ? Array.IndexOf(PICKS, sp.Value.pick) : -1; f[22] = sp != null ? Idx(sp.Value.A) : -1; f[23] = sp != null ? (sp.Value.right ? 1 : 0) : 2;
+            var sp = c?.setPreview; f[21] = sp != null ? Array.IndexOf(PICKS, sp.Value.pick) : -1; f[22] = sp != null ? Idx(sp.Value.A) : -1; f[23] = sp != null ? (sp.Value.allowed ? 1 : 0) : 2;
             // Slots 24..28 hold one athlete index per PICKS entry, in PICKS order, with -1 for an
             // unavailable pick. Adding a pick would overrun slot 29.
             for (int i = 0; i < PICKS.Length; i++) { var o = c?.setOptions?.FirstOrDefault(x => x.pick == PICKS[i]); f[24 + i] = o != null ? Idx(o.A) : -1; }
             var ts = m.remoteTeam >= 0 ? m.SpikeTimingFor(m.remoteTeam) : null;
             // NaN in f[29] means the remote team has no spike timing. Apply tests for it with
             // float.IsNaN, so no finite value can be used as a marker here.
-            f[29] = ts != null ? ts.Value.due - ts.Value.pw : float.NaN; f[30] = ts is { planned: true } ? 1 : 0;
+            f[29] = ts != null ? ts.Value.jumpAt - ts.Value.now : float.NaN; f[30] = ts is { queued: true } ? 1 : 0;
             f[31] = c?.serveType == "float" ? 1 : 0;
             var b = m.ball;
             f[32] = b.p.x; f[33] = b.p.y; f[34] = b.p.z; f[35] = b.spin.x; f[36] = b.spin.y; f[37] = b.spin.z; f[38] = b.v.x; f[39] = b.v.y; f[40] = b.v.z;
@@ -523,7 +523,7 @@ namespace Siatkowka
             if (ctl.charge != null && ctl.charge.Value.key == c) ctl.charge = null;
             // The release value is recorded only once, on the first release of the key that
             // started the hold.
-            if (ctl.setHold is { released: null } sh && sh.keyCode == c) ctl.setHold = (sh.pick, sh.keyCode, sh.charged, m.SetHoldValue(ctl));
+            if (ctl.setHold is { hold: null } sh && sh.key == c) ctl.setHold = (sh.pick, sh.key, sh.tDown, m.SetHoldValue(ctl));
         }
     }
 }

@@ -6,7 +6,7 @@ namespace Siatkowka
     /// <summary>
     /// Most: port modelu postaci i scen z Three.js.
     /// </summary>
-    public static class ThreeJsHelpers
+    public static class Js
     {
         // Wynik postaci i hali dodajemy pod jeden wspólny węzeł. Three.js używa prawoskrętnego
         // układu (Z „do kamery”), Unity – lewoskrętnego (Z od kamery); scale.z=−1 to odbicie.
@@ -81,7 +81,7 @@ namespace Siatkowka
         /// <summary>Materiał zwykły (metaliczność 0). roughness: 0 połysk – 1 mat.
         /// Wzorcem jest materiał "SiatkowkaMaterial" z Resources, a gdy go brak –
         /// domyślny materiał tymczasowo utworzonego sześcianu.</summary>
-        public static Material CreateMaterial(Color c, float roughness = 0.6f)
+        public static Material Mat(Color c, float roughness = 0.6f)
         {
             // The template is looked up once and then cached for every later call.
             if (template == null) template = Resources.Load<Material>("SiatkowkaMaterial");

@@ -84,7 +84,7 @@ public class Trening {
         Js.Mesh(Geo.Cylinder(0.12f, 0.15f, 0.6f, 18, true).ToMesh("lufa"), lite, barrel, 0.3f, 0, 0, true, "rura")
           .localRotation = Js.XYZ(0, 0, -Mathf.PI / 2);
         Js.Mesh(Geo.Cylinder(0.3f, 0.18f, 0.35f, 18, true).ToMesh("kosz"), dark, head, -0.15f, 0.38f, 0, true, "kosz");
-        var ball = Js.Mat(Js.Hex(0xF7C800), 0.5f), motif = Js.Mat(Js.Hex(0x1F4FD0), 0.5f);
+        Material ball = Js.Mat(Js.Hex(0xF7C800), 0.5f), motif = Js.Mat(Js.Hex(0x1F4FD0), 0.5f);
         var balls = new[] { new Vector3(-0.2f, 0.5f, 0.08f), new Vector3(-0.1f, 0.52f, -0.1f), new Vector3(-0.08f, 0.6f, 0.06f) };
         for (int i = 0; i < balls.Length; i++)
             Js.Mesh(Geo.Sphere(0.105f, 14, 10, 0, Mathf.PI * 2, 0, Mathf.PI).ToMesh("piłka"), i % 2 == 1 ? motif : ball,
@@ -420,7 +420,7 @@ public class Trening {
         }
     }
 
-    public (int idx, int total, string name, int rep, int reps, float score)? Status() {
+    public (int ci, int count, string name, int done, int need, float pts)? Status() {
         if (!active) return null;
         var row = results[drill];
         // The shown rep number is capped at reps, so it reads 6/6 after the last rep and never
