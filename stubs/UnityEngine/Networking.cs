@@ -35,7 +35,6 @@ namespace UnityEngine.Networking
     public class UnityWebRequestAsyncOperation
     {
         public bool isDone { get; internal set; }
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -66,7 +65,7 @@ namespace UnityEngine.Networking
 
         public UnityWebRequestAsyncOperation SendWebRequest()
         {
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new UnityWebRequestAsyncOperation();
             string target = Map(url);
             if (!IsLocal(target))
             {
