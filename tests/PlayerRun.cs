@@ -5,10 +5,15 @@ using System.IO;
 
 static class PlayerRun
 {
-    /// <summary>Runs `player --unpaced --prefs TEMP scene args`, writes the lines to its stdin and returns its stdout.</summary>
-    public static string Run(string scene, string[] args, string[] lines, int timeoutSeconds = 120)
+    /// <summary>
+    /// Runs `player --unpaced --prefs FILE scene args`, writes the lines to its stdin and returns its stdout. FILE is
+    /// prefs if given (kept, so runs can share it), else a temporary file deleted afterwards. urlMap becomes the
+    /// player's UNITY_URL_MAP (none: every server unreachable).
+    /// </summary>
+    public static string Run(string scene, string[] args, string[] lines, int timeoutSeconds = 120, string prefs = null, string urlMap = null)
     {
-        string prefs = Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
+        bool temporary = prefs == null;
+        prefs ??= Path.Combine(Path.GetTempPath(), "prefs-" + Guid.NewGuid().ToString("N") + ".json");
         var psi = new ProcessStartInfo("dotnet")
         {
             RedirectStandardInput = true,
@@ -19,13 +24,19 @@ static class PlayerRun
         foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "player.dll"), "--unpaced", "--prefs", prefs, scene })
             psi.ArgumentList.Add(a);
         foreach (string a in args) psi.ArgumentList.Add(a);
+        psi.Environment.Remove("UNITY_URL_MAP");
+        if (urlMap != null) psi.Environment["UNITY_URL_MAP"] = urlMap;
         try
         {
             using var p = Process.Start(psi);
             var output = p.StandardOutput.ReadToEndAsync();
-            var errors = p.StandardError.ReadToEndAsync();
-            foreach (string line in lines) p.StandardInput.WriteLine(line);
-            p.StandardInput.Close();
+            p.StandardError.ReadToEndAsync();   // drained, so the player never blocks on it
+            try
+            {
+                foreach (string line in lines) p.StandardInput.WriteLine(line);
+                p.StandardInput.Close();
+            }
+            catch (IOException) { }   // the game quit before reading all of its input
             if (!p.WaitForExit(timeoutSeconds * 1000))
             {
                 p.Kill(true);
@@ -35,7 +46,7 @@ static class PlayerRun
         }
         finally
         {
-            File.Delete(prefs);
+            if (temporary) File.Delete(prefs);
         }
     }
 }

@@ -101,7 +101,7 @@ namespace Siatkowka
             input.EndFrame();
 
             if (!recorder.playing) UpdateMarkers(dt);
-            director.Update(dt);
+            director.Update(dtReal);
             UpdatePreview(dtReal);
             arena.Update(dt);
             sound.SetMood(!started ? "menu" : paused ? "pause" : trainer.active ? "training" : "play");
@@ -148,6 +148,7 @@ namespace Siatkowka
             float W = Screen.width, H = Screen.height;
             if (!screenLogged) { screenLogged = true; UnityEngine.Debug.Log("[Siatkowka] ekran " + screen + " " + W + "x" + H); }
             if (Licencja.Blocked) { DrawBlocked(W, H); return; }
+            GUI.enabled = siec.invite == null;   // the invite overlay is drawn last, but IMGUI gives a click to the first control under it
             switch (screen)
             {
                 case "menu": DrawMenu(W, H); break;
@@ -165,6 +166,7 @@ namespace Siatkowka
                 case "ranking": DrawRanking(W, H); break;
                 case "siec": DrawNet(W, H); break;
             }
+            GUI.enabled = true;
             if (siec.invite != null) DrawInvite(W, H);
         }
 

@@ -261,17 +261,38 @@ namespace Siatkowka
         }
 
         /// <summary>
-        /// Where the hand meets the ball in this clip, measured on its contact keyframe: x to the
-        /// body's left (fwd.z, 0, -fwd.x), y above the feet without the jump, z forward.
+        /// Where the hand meets the ball in this clip, on its contact keyframe (on the body when
+        /// there is one): x to the body's left (fwd.z, 0, -fwd.x), y above the feet without the
+        /// jump, z forward.
         /// </summary>
         public Vector3 ContactLocal(string clip)
         {
             if (contactCache.TryGetValue(clip, out var c)) return c;
             var def = Pozy.Actions[clip];
             var p = new float[20];
-            Pozy.Sample(def.KeysFor(false), def.Ev.TryGetValue("contact", out var t) ? t : def.Dur * 0.5f, p);
-            c = Pozy.Point(p, h, clip == "bump" || clip == "dive" ? 3 : clip.StartsWith("spike") || clip.StartsWith("serve") ? 1 : 2);
+            float t = def.Ev.TryGetValue("contact", out var tc) ? tc : def.Dur * 0.5f;
+            Pozy.Sample(def.KeysFor(false), t, p);
+            int which = clip == "bump" || clip == "dive" ? 3 : clip.StartsWith("spike") || clip.StartsWith("serve") ? 1 : 2;
+            if (vis == null) c = Pozy.Point(p, h, which);
+            else
+            {
+                // measured on the body: the contact keyframe with the feet at the origin, facing +z
+                vis.S.Apply(p, def.Ev.TryGetValue("takeoff", out var to) && to < t, 0f, 0f, "relaks");
+                vis.Place(Vector3.zero, 0f, 0f);
+                c = Hand(which);
+                vis.S.Apply(cur, airborne, lookPitch, lookYaw, CurrentHands);
+                vis.Place(pos, yaw, feetY);
+            }
             return contactCache[clip] = c;
+        }
+
+        // a point of the body as it is posed (which as in Pozy.Point), in game coordinates
+        Vector3 Hand(int which)
+        {
+            Vector3 Palm(string s) => Vector3.Lerp(vis.BoneJs(s + "Hand"), vis.BoneJs(s + "HandMiddle1"), 0.6f);
+            Vector3 Fore(string s) => Vector3.Lerp(vis.BoneJs(s + "ForeArm"), vis.BoneJs(s + "Hand"), 0.65f);
+            return which == 0 ? Palm("Left") : which == 1 ? Palm("Right")
+                 : which == 2 ? (Palm("Left") + Palm("Right")) * 0.5f : (Fore("Left") + Fore("Right")) * 0.5f;
         }
 
         public void ResetContactCache() => contactCache.Clear();
@@ -287,7 +308,7 @@ namespace Siatkowka
         }
 
         // the ball in the left hand
-        public Vector3 HoldPoint() => World(Pozy.Point(cur, h, 0)) + Forward * 0.1f;
+        public Vector3 HoldPoint() => (vis != null ? Hand(0) : World(Pozy.Point(cur, h, 0))) + Forward * 0.1f;
 
         /// <summary>Replay frame: draws the recorded pose and place; the match state is left as it is.</summary>
         public void ApplyRecorded(Vector3 pos, float yaw, float feetY, float[] pose, float lookPitch, float lookYaw, bool airborne, string hands, Ruchy.State? mocap)

@@ -10,7 +10,7 @@ using UnityEngine.StandIn;
 
 namespace UnityEngine
 {
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum FindObjectsSortMode { None }
     public enum Space { World, Self }
 
     public class Object
@@ -49,7 +49,7 @@ namespace UnityEngine
         {
             GameObject src = original is Component c ? c.gameObject : original as GameObject;
             if (src == null) throw new ArgumentException("Instantiate: not a GameObject or Component");
-            var map = new Dictionary<Object, Object>();
+            var map = new Dictionary<Object, Object>(ReferenceEqualityComparer.Instance);
             GameObject copy = CloneTree(src, map);
             copy.name = src.name + "(Clone)";
             copy.transform.SetParent(parent, false);
@@ -106,7 +106,6 @@ namespace UnityEngine
         public string tag { get; set; } = "Untagged";
         public int layer { get; set; }
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, true) { }
 
         // inScene false: an asset (a prefab from Resources), not updated and not found by FindAnyObjectByType.
