@@ -68,7 +68,6 @@ public class SiecTests
         Invite(host, guest);
         guest.Click("Zagraj");
         Assert.Matches(@"Opóźnienie: \d+ ms", guest.WaitScreen("Połączono z ala2 · bezpośrednio"));
-        host.WaitScreen("Wybierz drużyny");
         host.Click("Wybierz drużyny");
         host.Click("Graj!");
         guest.WaitScreen("● POWTÓRKA", 240);
