@@ -40,11 +40,11 @@ public class KontoTests
 
     static string[] LogIn(string login) => new[] { "click 390 214", "type " + login, "click 390 278", "type haslo1234", "click \"Zaloguj\"", "wait 2", "screen" };
 
-    // A whole training: four drills skipped (N), the serving drill's six serves, its end; then the account screen.
+    // A whole training: four drills skipped (N), the serving drill's six serves, its summary; back to the menu.
     static readonly string[] Training = new[] { "click \"Trening\"", "wait 1", "key press N", "wait 0.5", "key press N", "wait 0.5",
             "key press N", "wait 0.5", "key press N", "wait 3" }
         .Concat(Enumerable.Repeat(new[] { "mouse move 900 300", "mouse down", "wait 0.4", "mouse up", "wait 6.6" }, 7).SelectMany(s => s))
-        .Concat(new[] { "wait 6", "key press Escape", "wait 0.3" }).ToArray();
+        .Concat(new[] { "wait 6", "click \"Menu\"", "wait 0.3" }).ToArray();
 
     // The value printed right after a stats tile's row label.
     static string Tile(string o, string row) => Regex.Matches(o, "label \"" + row + "\" [^\n]*\n\\[ekran\\] label \"([^\"]*)\"").Last().Groups[1].Value;
@@ -89,14 +89,14 @@ public class KontoTests
             "click \"Wyślij link ponownie\"", "wait 1", "screen",
             "click 183 289", "wait 1", "screen",                                    // "Pokazuj mnie w rankingu graczy"
             "click \"Wyloguj\"", "wait 1", "screen",
-            "click \"Nie pamiętasz hasła?\"", "click 390 250", "type ala@example.com", "click \"Wyślij link\"", "wait 1", "screen" })
+            "click \"Zaloguj\"", "click \"Nie pamiętasz hasła?\"", "click 390 250", "type ala@example.com", "click \"Wyślij link\"", "wait 1", "screen" })
             .Concat(LogIn("ALA@example.com")).Concat(new[] {
             "click \"Usuń konto…\"", "wait 0.2", "click 390 513", "type haslo1234", "click \"Usuń konto na zawsze\"", "wait 1", "screen" }).ToArray());
         InOrder(o, "Konto założone! Wysłaliśmy link potwierdzający na ala@example.com", "Zalogowano jako ala",
             "Wysłaliśmy link ponownie na ala@example.com.", "Nie pokazujemy Cię w rankingu.",
             "Wylogowano. Gra zapisuje teraz wszystko na tym urządzeniu.",
             "Jeśli jest konto z tym adresem, wysłaliśmy na niego link do ustawienia nowego hasła.",
-            "Witaj, ala!", "Konto i jego dane zostały usunięte.", "\"Konto gracza\"");
+            "Witaj, ala!", "\"Konto gracza\"", "Konto i jego dane zostały usunięte.");
         string log = server.WaitOutput("akcja=usun -> 200");
         Assert.Equal(2, Regex.Matches(log, @"\[potwierdzenie\] ala@example.com").Count);
         Assert.Contains("[przypomnienie] link do nowego hasła dla ala@example.com", log);

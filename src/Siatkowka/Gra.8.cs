@@ -100,7 +100,7 @@ namespace Siatkowka
             }
             input.EndFrame();
 
-            if (!recorder.playing) UpdateMarkers(dt);
+            if (!recorder.playing) UpdateMarkers(paused ? 0f : dt);
             director.Update(dtReal);
             UpdatePreview(dtReal);
             arena.Update(dt);
