@@ -85,14 +85,16 @@ public class KontoTests
     public void RegisterResendHideFromRankingLogOutRemindLogInAndDelete()
     {
         using var server = new AccountServer();
-        string o = Play(null, server.UrlMap, new[] { "click \"Konto\"", "wait 0.3" }.Concat(Register("ala")).Concat(new[] {
+        string o = Play(null, server.UrlMap, new[] { "click \"Konto\"", "wait 0.3", "click \"Nowe konto\"", "click \"Polityka prywatności\"" }
+            .Concat(Register("ala")).Concat(new[] {
             "click \"Wyślij link ponownie\"", "wait 1", "screen",
             "click 183 289", "wait 1", "screen",                                    // "Pokazuj mnie w rankingu graczy"
             "click \"Wyloguj\"", "wait 1", "screen",
             "click \"Zaloguj\"", "click \"Nie pamiętasz hasła?\"", "click 390 250", "type ala@example.com", "click \"Wyślij link\"", "wait 1", "screen" })
             .Concat(LogIn("ALA@example.com")).Concat(new[] {
             "click \"Usuń konto…\"", "wait 0.2", "click 390 513", "type haslo1234", "click \"Usuń konto na zawsze\"", "wait 1", "screen" }).ToArray());
-        InOrder(o, "Konto założone! Wysłaliśmy link potwierdzający na ala@example.com", "Zalogowano jako ala",
+        InOrder(o, "[Application.OpenURL] https://www.studio-gier.example/privacy.html",
+            "Konto założone! Wysłaliśmy link potwierdzający na ala@example.com", "Zalogowano jako ala",
             "Wysłaliśmy link ponownie na ala@example.com.", "Nie pokazujemy Cię w rankingu.",
             "Wylogowano. Gra zapisuje teraz wszystko na tym urządzeniu.",
             "Jeśli jest konto z tym adresem, wysłaliśmy na niego link do ustawienia nowego hasła.",

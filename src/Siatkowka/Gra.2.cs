@@ -73,6 +73,7 @@ namespace Siatkowka {
 			started = true;
 			paused = false;
 			summary = null;
+			careerTraining = false;
 			screen = "gra";
 			director.SetMode("director");
 			arena.SetJumbotron(match.teams, match.score, match.sets);

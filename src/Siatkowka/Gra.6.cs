@@ -61,7 +61,7 @@ namespace Siatkowka
             if (!fConsent) konto.Msg("Zaakceptuj politykę prywatności.", true);
             else konto.Register(fNick.Trim(), fEmail.Trim(), fPass2, fConsent, () => fPass2 = "");
           }
-          if (GUI.Button(new Rect(px + fw * 0.52f, y, fw * 0.48f, btnH), "Polityka prywatności", sSmallBtn)) Application.OpenURL("https://www.elvitra.pl/privacy.html");
+          if (GUI.Button(new Rect(px + fw * 0.52f, y, fw * 0.48f, btnH), "Polityka prywatności", sSmallBtn)) Application.OpenURL(Konto.PRIVACY);
         }
         else
         {

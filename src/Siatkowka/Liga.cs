@@ -120,12 +120,12 @@ public static class Liga {
     }
 
     /// <summary>
-    /// League points for a set score of a:b. 3:0 or 3:1 gives 3–0, 3:2 gives 2–1, 2:3 gives 1–2,
-    /// and every other score gives 0–3.
+    /// League points for a set score of a:b. 3:0, 3:1, 2:0 and a one-set 1:0 give 3–0, a win in the
+    /// deciding set (3:2, 2:1) gives 2–1, and losses mirror it: 2:3 gives 1–2, 0:3 gives 0–3.
     /// </summary>
     public static (int, int) Points(int a, int b) {
-        if (a == 3) return b != 2 ? (3, 0) : (2, 1);
-        if (a == 2) return (1, 2);
+        if (a > b) return b > 0 && a - b == 1 ? (2, 1) : (3, 0);
+        if (a > 0 && b - a == 1) return (1, 2);
         return (0, 3);
     }
 }
