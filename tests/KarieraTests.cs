@@ -16,7 +16,8 @@ using Xunit;
 
 public class KarieraTests
 {
-    static KarieraTests() { UnityEngine.StandIn.Host.PrefsPath = TempPrefs(); }
+    // The rules tests save the career in-process: into a PlayerPrefs file of their own.
+    static KarieraTests() { UnityEngine.StandIn.Host.PrefsPath = Path.Combine(Path.GetTempPath(), "kariera-testy.json"); }
 
     static string TempPrefs() => Path.Combine(Path.GetTempPath(), "kariera-" + Guid.NewGuid().ToString("N") + ".json");
 
@@ -79,8 +80,12 @@ public class KarieraTests
             Assert.Equal(Razem(o), Json.Num(staty, "rekord_treningu"), 3);
             o = p.Do("click \"Jeszcze raz\"", "wait 0.5", "screen");
             Assert.Contains("label \"Trening 1/5 · Przyjęcie i akcja · Powtórzenie 1/6 · Punkty 0\"", o);
+            Assert.DoesNotContain("Error:", p.Output);
         }
         finally { File.Delete(prefs); }
+        string flag = PlayerRun.Run("Mecz", new[] { "-trening" }, new[] { "wait 1", "screen" });
+        Assert.Contains("[Siatkowka] ekran gra", flag);
+        Assert.Contains("label \"Trening 1/5 · Przyjęcie i akcja · Powtórzenie 1/6 · Punkty 0\"", flag);
     }
 
     [Fact]
@@ -93,8 +98,8 @@ public class KarieraTests
             string o = Play(prefs, new[] { "click \"Kariera\"", "wait 0.3", "click \"Zacznij karierę\"", "screen",
                 "click 219 122", "type Adam", "click 566 122", "type Nowak" }.Concat(steps).Concat(new[] { "screen", "click \"Zacznij karierę\"", "screen" }).ToArray());
             Assert.DoesNotContain("Error:", o);
-            Assert.Contains("label \"Nowy zawodnik\"", o);
-            Assert.Contains("label \"Wpisz imię i nazwisko zawodnika\"", o);
+            // Without both names the creator stays.
+            Assert.Equal(2, Regex.Matches(o, "label \"Nowy zawodnik\"").Count);
             foreach (string v in new[] { "Włochy", "Atakujący", "198 cm", "206 cm (104% wzrostu)", "mocna · 95 kg", "ciemna", "8" })
                 Assert.Contains("label \"" + v + "\" 340,", o);
             Assert.Contains("label \"Cechy na start (rosną z doświadczeniem) · ocena 61\"", o);
@@ -132,6 +137,7 @@ public class KarieraTests
             string again = Play(prefs, "click \"Kariera\"", "screen");
             Assert.Matches(@"label ""Lublinianka Lublin · sezon 1 · \d\. miejsce · kolejka 2/14""", again);
             Assert.Equal(Xp(o), Xp(again));
+            Assert.DoesNotContain("Error:", o + again);
         }
         finally { File.Delete(prefs); }
     }
@@ -158,6 +164,7 @@ public class KarieraTests
             Assert.Contains("label \"Nowy zawodnik\"", o);
             Assert.Null(Pref(prefs, "kariera"));
             Assert.Contains("button \"Mecz towarzyski\"", o);
+            Assert.DoesNotContain("Error:", o);
         }
         finally { File.Delete(prefs); }
     }
@@ -181,6 +188,7 @@ public class KarieraTests
             Assert.True(Xp(o) >= 40, o);
             Assert.Matches(@"label ""Lublinianka Lublin · sezon 1 · \d\. miejsce · kolejka 2/14""", o);
             Assert.Matches(@"label ""Mecze 1 \(wygrane [01]\) · punkty \d+ · ataki \d+ · bloki \d+ · asy \d+ · obrony \d+""", o);
+            Assert.DoesNotContain("Error:", p.Output);
         }
         finally { File.Delete(prefs); }
     }
@@ -203,6 +211,7 @@ public class KarieraTests
             o = p.Do("click \"Zostań\"", "screen", "click \"Tabela\"", "screen");
             Assert.Matches(@"label ""Lublinianka Lublin · sezon 2 · \d\. miejsce · kolejka 1/14""", o);
             Assert.Contains("label \"Poprzednie sezony: sezon 1 – " + end.Groups[1].Value + ". miejsce\"", o);
+            Assert.DoesNotContain("Error:", p.Output);
         }
         finally { File.Delete(prefs); }
     }
@@ -224,6 +233,7 @@ public class KarieraTests
             Assert.Contains("label \"Orzeł Gdańsk · sezon 2 · 1. miejsce · kolejka 1/14\"", o);
             Assert.Contains(" · reprezentant Polska\"", o);
             Assert.Matches(@"label ""Kariera: Polska – [^""]+ · gra Adam Nowak""", o);
+            Assert.DoesNotContain("Error:", o);
         }
         finally { File.Delete(prefs); }
     }
@@ -231,10 +241,16 @@ public class KarieraTests
     [Fact]
     public void KarierameczFlagPlaysANationalMatchThatPaysXp()
     {
-        using var p = new Live(TempPrefs(), "-karieramecz");
-        p.Until("label \"Wygrywa ", 2, 200, "key press Space");
-        Assert.Contains("[Siatkowka] kariera: w składzie Jan Testowy nr 7 (OPP)", p.Output);
-        Assert.Matches(@"\[Siatkowka\] kariera: koniec meczu, poziom \d+, PD \d+, ataki \d+, bloki \d+ \| (Wygrana w reprezentacji · \+\d{3}|Mecz w reprezentacji · \+\d+) PD", p.Output);
+        string prefs = TempPrefs();
+        try
+        {
+            using var p = new Live(prefs, "-karieramecz");
+            p.Until("label \"Wygrywa ", 2, 200, "key press Space");
+            Assert.Contains("[Siatkowka] kariera: w składzie Jan Testowy nr 7 (OPP)", p.Output);
+            Assert.Matches(@"\[Siatkowka\] kariera: koniec meczu, poziom \d+, PD \d+, ataki \d+, bloki \d+ \| (Wygrana w reprezentacji · \+\d{3}|Mecz w reprezentacji · \+\d+) PD", p.Output);
+            Assert.DoesNotContain("Error:", p.Output);
+        }
+        finally { File.Delete(prefs); }
     }
 
     [Fact]
@@ -256,6 +272,7 @@ public class KarieraTests
             o = p.Do("click \"Menu\"", "wait 0.3", "screen", "click \"Kariera\"", "screen");
             Assert.Contains("button \"Mecz towarzyski\"", o);
             Assert.Equal(xp, Xp(o));
+            Assert.DoesNotContain("Error:", p.Output);
         }
         finally { File.Delete(prefs); }
     }
@@ -329,7 +346,8 @@ public class KarieraTests
             Assert.True(k.SeasonOver);
             var (place, xp, called, log) = k.EndSeason();
             // Fourteen wins put the club first whatever its strength: 120 XP passes level 2.
-            Assert.Equal((1, 120, new[] { "Poziom 2! +5 punktów rozwoju" }), (place, xp, log.ToArray()));
+            Assert.Equal((1, 120), (place, xp));
+            Assert.Equal(new[] { "Poziom 2! +5 punktów rozwoju" }, log);
             Assert.Equal((19, 1, 2, 1), (k.age, k.seasons, k.season, k.places.Single()));
             Assert.Equal(stat == 95, called);
             Assert.Equal(stat == 95, k.calledUp);
@@ -371,8 +389,9 @@ public class KarieraTests
         Assert.Equal(88, r.stats.blk);
 
         r.Delete();
-        Assert.False(Kariera.Load().Exists);
-        Assert.Equal(("", 1, 60), (Kariera.Load().first, Kariera.Load().level, Kariera.Load().Overall));
+        var none = Kariera.Load();
+        Assert.False(none.Exists);
+        Assert.Equal(("", 1, 60), (none.first, none.level, none.Overall));
     }
 
     // The player, unpaced, fed as the test goes: Do returns once the player has run the lines (an unknown command

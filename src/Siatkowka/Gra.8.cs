@@ -77,9 +77,11 @@ namespace Siatkowka
             }
             else if (!paused && !recorder.playing)
             {
+                var before = (toastText, toastKind, toastTimer);
                 match.realTime += dtReal;
                 match.Update(dt, input.st);
                 trainer.Update(dt);
+                if (!started) (toastText, toastKind, toastTimer) = before;   // the background match behind the menus shows no toasts
             }
             if (net.IsHost) net.HostAfterUpdate();
             if (recorder.playing)
@@ -167,6 +169,9 @@ namespace Siatkowka
                 case "siec": DrawNet(W, H); break;
             }
             GUI.enabled = true;
+            // Off the match screen (career, creator, a network guest sent back to the menu) a toast shows at the top.
+            if (screen != "gra" && toastTimer > 0 && !string.IsNullOrEmpty(toastText))
+                Label(new Rect(W * 0.15f, H * 0.01f, W * 0.7f, H * 0.06f), toastText, sMid, toastKind == "good" ? Js.Hex(0x6DFF8A) : toastKind == "bad" ? Js.Hex(0xFF6A6A) : Color.white);
             if (siec.invite != null) DrawInvite(W, H);
         }
 
