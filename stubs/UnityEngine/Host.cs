@@ -1,4 +1,4 @@
-// Stand-in for the Unity player loop (Unity is not on this machine): the engine-host contract of PLAN.md. It keeps
+// Stand-in for the Unity player loop (Unity is not on this machine). It keeps
 // the scene's objects, calls Awake/Start/Update/LateUpdate/OnGUI/OnDestroy like Unity, runs coroutines and
 // Invoke, destroys objects at the end of the frame and takes the input fed by the player (stubs/Player).
 using System;
