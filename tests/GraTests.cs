@@ -99,7 +99,8 @@ public class GraTests
         int at = Array.FindIndex(huds, h => h.Contains("\"● POWTÓRKA\""));
         Assert.True(at > 0, Watched.Value);
         Assert.Contains("label \"Powtórka\" 834,", huds[at]);
-        Assert.Contains("label \"Spacja – pomiń powtórkę\"", huds[at]);
+        // The key hint follows the input context, which catches up one frame after the replay starts.
+        Assert.Contains(huds.Skip(at).TakeWhile(h => h.Contains("\"● POWTÓRKA\"")), h => h.Contains("label \"Spacja – pomiń powtórkę\""));
         Assert.Contains(huds.Skip(at), h => h.Contains("label \"Reżyser · "));
     }
 

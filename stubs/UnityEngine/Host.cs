@@ -230,8 +230,8 @@ namespace UnityEngine.StandIn
             }
         }
 
-        // A yielded Coroutine waits until it ends; any other object with isDone or keepWaiting (AsyncOperation,
-        // CustomYieldInstruction) waits until it is done.
+        // A yielded Coroutine waits until it ends; any other object with isDone or keepWaiting (a web request,
+        // a WebRTC operation) waits until it is done.
         static bool Done(object o)
         {
             if (o is Coroutine c) return c.done;

@@ -11,7 +11,7 @@ using UnityEngine.StandIn;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None }
-    public enum Space { World, Self }
+    public enum Space { World }
 
     public class Object
     {
@@ -310,8 +310,6 @@ namespace UnityEngine
         }
 
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Transform parent { get => par; set => SetParent(value, true); }
 

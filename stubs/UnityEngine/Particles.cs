@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2 }
     public enum ParticleSystemSimulationSpace { Local, World }
-    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear }
 
     public class ParticleSystemRenderer : Renderer { }
 

@@ -66,7 +66,6 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode k) => down.Contains(k);
         public static bool GetKeyUp(KeyCode k) => up.Contains(k);
         public static bool anyKey => held.Count > 0 || buttons[0] || buttons[1] || buttons[2];
-        public static Vector3 mousePosition => new Vector3(guiMouse.x, Screen.height - guiMouse.y, 0f);
         public static bool GetMouseButton(int b) => buttons[b];
         public static bool GetMouseButtonDown(int b) => buttonsDown[b];
         public static bool GetMouseButtonUp(int b) => buttonsUp[b];
@@ -149,7 +148,7 @@ namespace UnityEngine
     }
 
     public enum RuntimePlatform { WindowsPlayer = 2, Android = 11, LinuxPlayer = 13, WebGLPlayer = 17 }
-    public enum SystemLanguage { English = 10, Polish = 30, Unknown = 42 }
+    public enum SystemLanguage { English = 10, Polish = 30 }
 
     public static class Application
     {
@@ -170,7 +169,7 @@ namespace UnityEngine
         public static void LogError(object message) => Console.WriteLine("Error: " + (message?.ToString() ?? "Null"));
     }
 
-    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0, BeforeSceneLoad = 1 }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad = 0 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class RuntimeInitializeOnLoadMethodAttribute : Attribute
@@ -302,15 +301,6 @@ namespace UnityEngine
         internal int resumeFrame;
         internal float resumeTime;
         internal object waitFor;
-    }
-
-    /// <summary>Yielding one waits while keepWaiting is true.</summary>
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 }
 
