@@ -22,7 +22,8 @@ public class SiecTests
         using var guest = new PlayerProcess("{}", null, "-siectest", "guest", dir, "-asysta", "2");
         host.WaitOutput("[Siatkowka] siec test: połączono, ping ");
         guest.WaitOutput("[Siatkowka] gość: punkt ", 240);
-        Assert.True(File.Exists(Path.Combine(dir, "oferta.sdp")) && File.Exists(Path.Combine(dir, "odpowiedz.sdp")));
+        // Each side deletes the file it read, so a second run in this folder doesn't read them again.
+        Assert.False(File.Exists(Path.Combine(dir, "oferta.sdp")) || File.Exists(Path.Combine(dir, "odpowiedz.sdp")));
     }
 
     [Fact]

@@ -214,8 +214,9 @@ public class Efekty
 
     private void Shake(float a)
     {
-        // The strongest pending shake wins, and the decay clock restarts from zero.
-        shake = Mathf.Max(shake, a);
+        // The stronger of the shake as decayed so far and the new one wins, and the decay clock
+        // restarts from zero.
+        shake = Mathf.Max(shake * Mathf.Exp(-shakeT * 9f), a);
         shakeT = 0f;
     }
 

@@ -356,6 +356,7 @@ namespace Siatkowka {
           cam.targetTexture = null; RenderTexture.active = null;
           // Files are named by view and team code, so the second team doesn't overwrite the first.
           File.WriteAllBytes(Path.Combine(dir, V.Item1 + "-" + match.teams[ti].cfg.code + ".png"), tx.EncodeToPNG());
+          UnityEngine.Object.Destroy(rt); UnityEngine.Object.Destroy(tx);
         }
       }
       // Quits after both teams; nothing is restored, since this mode only exists to produce the

@@ -209,14 +209,19 @@ public class Konto {
 
         // statystyki z czasu, gdy nie było konta – po tym jak serwer odpowie (osobne żądanie,
         // żeby blad przy wysyłaniu nie zabierał komunikatu powitalnego)
-        var zalegle = Add(Read(K_STATY), Read(K_KOLEJKA) ?? new Dictionary<string, object>());
+        var kolejka = Read(K_KOLEJKA);
+        var zalegle = Add(Read(K_STATY), kolejka ?? new Dictionary<string, object>());
         string info = nowe ? "Witaj, " + Nick + "!" : "";
         if (!Empty(zalegle)) Api("wynik", new Dictionary<string, object> { ["delta"] = zalegle }, r => {
             if (!Ok(r)) return;
             staty = Json.Obj(r, "statystyki");
             // The local stores are cleared only after the server accepts the delta. On failure
-            // they stay and are retried at the next sign-in.
-            Save(K_STATY, null); Save(K_KOLEJKA, null);
+            // they stay and are retried at the next sign-in. A result queued while this request
+            // was pending was not in it, so it stays queued.
+            var reszta = Read(K_KOLEJKA);
+            if (reszta != null) foreach (var k in SUMOWANE) reszta[k] = Json.Num(reszta, k, 0) - Json.Num(kolejka, k, 0);
+            if (reszta != null && Json.Num(reszta, "rekord_treningu", 0) <= Json.Num(kolejka, "rekord_treningu", 0)) reszta["rekord_treningu"] = 0.0;
+            Save(K_STATY, null); Save(K_KOLEJKA, Empty(reszta) ? null : reszta);
             // With an empty info (session restore) Trim drops the leading space. For example, 4
             // guest matches gives "Dodaliśmy do konta mecze rozegrane na tym urządzeniu (4)."
             if (Json.Num(zalegle, "mecze", 0) > 0) Msg((info + " Dodaliśmy do konta mecze rozegrane na tym urządzeniu (" + (int)Json.Num(zalegle, "mecze", 0) + ").").Trim());

@@ -140,10 +140,10 @@ public class PolaczenieNatywne : Polaczenie
         var desc = new RTCSessionDescription { type = RTCSdpType.Offer, sdp = offerSdp };
         var setR = pc.SetRemoteDescription(ref desc);
         yield return setR;
-        if (setR.IsError) { done(null); yield break; }
+        if (setR.IsError || pc == null) { done(null); yield break; }
         var ans = pc.CreateAnswer();
         yield return ans;
-        if (ans.IsError) { done(null); yield break; }
+        if (ans.IsError || pc == null) { done(null); yield break; }
         var a = ans.Desc;
         yield return pc.SetLocalDescription(ref a);
         yield return Gathered();

@@ -90,7 +90,7 @@ namespace Siatkowka
             var sock = Kit("#ffffff", kit.Trim, 200, 0.25f, 40);
             var num = Plain(kit.Number, 0.55f);
 
-            foreach (var r in go.GetComponentsInChildren<Renderer>())
+            foreach (var r in go.GetComponentsInChildren<Renderer>(true))
             {
                 var n = r.name.ToLowerInvariant();
                 var m = n.EndsWith(".body") ? skin : n.Contains("high-poly") ? eye : n.Contains("eyebrow") ? brow

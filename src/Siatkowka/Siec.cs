@@ -159,6 +159,7 @@ namespace Siatkowka
                 yield return new WaitForSeconds(0.2f);
                 bool ok = false;
                 yield return pc.Accept(File.ReadAllText(fa), r => ok = r);
+                File.Delete(fa);
                 Debug.Log("[Siatkowka] siec test: odpowiedź ustawiona, poprawna=" + ok);
             }
             else
@@ -167,6 +168,7 @@ namespace Siatkowka
                 yield return new WaitForSeconds(0.2f);
                 string sdp = null;
                 yield return pc.Answer(File.ReadAllText(fo), s => sdp = s);
+                File.Delete(fo);
                 File.WriteAllText(fa, sdp ?? "");
                 Debug.Log("[Siatkowka] siec test: odpowiedź zapisana");
             }

@@ -48,9 +48,10 @@ namespace Siatkowka
             Left = (P("LeftUpLeg") - P("RightUpLeg")).normalized;
             var fwd = P("LeftToeBase") - P("LeftFoot");
             Forward = Vector3.ProjectOnPlane(fwd, Up).normalized;
-            // Left is re-projected onto the plane of Up so the three axes are orthogonal; Forward
-            // is projected the same way.
+            // Left is re-projected onto the plane of Up, then Forward onto the plane of Left, so the
+            // three axes are orthogonal even when the rest foot points outward.
             Left = Vector3.ProjectOnPlane(Left, Up).normalized;
+            Forward = Vector3.ProjectOnPlane(Forward, Left).normalized;
             C = Matrix4x4.identity;
             C.SetColumn(0, Left); C.SetColumn(1, Up); C.SetColumn(2, Forward);
             CT = C.transpose;
@@ -190,8 +191,10 @@ namespace Siatkowka
             var e = to.normalized;
             var up = (b0 - a0) - e * Vector3.Dot(b0 - a0, e);
             // When the limb is straight along the target, the bend side falls back to a direction
-            // crossed with world up.
+            // crossed with world up, or, for a vertical limb, with world forward (along the net, the
+            // sideways axis of a player facing it), so the knee or elbow still bends.
             if (up.sqrMagnitude < 1e-8f) up = Vector3.Cross(e, Vector3.up);
+            if (up.sqrMagnitude < 1e-8f) up = Vector3.Cross(e, Vector3.forward);
             up.Normalize();
             float cs = Mathf.Clamp((l1 * l1 + d * d - l2 * l2) / (2 * l1 * d), -1f, 1f);
             float sn = Mathf.Sqrt(1 - cs * cs);
