@@ -29,6 +29,31 @@ public class AthleteTests
     }
 
     [Fact]
+    public void BumpOverKeyAfterAQueuedJumpStillSpikes()
+    {
+        var m = new Match(null) { pc = true };
+        Ev hit = null;
+        Plan keyed = null;
+        m.On((n, e) => { if (n == "spike" && e.team == 1 && e.q >= 0.6f) hit = e; });
+        m.NewMatch(1, -1);
+        for (int f = 0; f < 180 * 60 && hit == null; f++)
+        {
+            var inp = new InputState();
+            var pl = m.plan;
+            // the user's serve is a click; his attack: a click queues the jump early, then key 4 (bump over) before takeoff
+            bool atk = pl != null && pl.kind == "attack" && pl.team == 1 && !pl.triggered && m.time >= m.PcJumpTime(pl) - 0.3f;
+            if (atk && pl.jumpReq != null) { if (keyed != pl) inp.pressed.Add("Digit4"); keyed = pl; }
+            else if (atk || (m.phase == "serve" && m.serving == 1 && m.phaseTime > 0.5f))
+                (m.charge == null ? inp.pressed : inp.released).Add("Mouse0");
+            m.realTime += DT;
+            m.Update(DT, inp);
+            if (pl != keyed) hit = null;   // only a spike from the attack keyed above counts
+        }
+        Assert.NotNull(hit);
+        Assert.Equal("kiwka", hit.type);
+    }
+
+    [Fact]
     public void HeldActionWaitsAtHoldAtUntilReleased()
     {
         var A = Make();

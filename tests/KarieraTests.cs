@@ -89,6 +89,24 @@ public class KarieraTests
     }
 
     [Fact]
+    public void NSkipsOneDrillInThePauseAfterItsLastRep()
+    {
+        string prefs = TempPrefs();
+        try
+        {
+            using var p = new Live(prefs);
+            p.Do("click \"Trening\"");
+            // The team plays the reception reps out; N while the card "drill done" waits for the next drill.
+            p.Until("Powtórzenie 6/6", 2, 40);
+            p.Until("label \"ĆWICZENIE ZAKOŃCZONE\"", 0.5, 40);
+            string o = p.Do("key press N", "wait 3", "screen");
+            Assert.Contains("label \"Trening 2/5 · Rodzaje ataku · ", o);
+            Assert.DoesNotContain("Trening 3/5", o);
+        }
+        finally { File.Delete(prefs); }
+    }
+
+    [Fact]
     public void CreatorStepsThePlayerAndZacznijKarieręSavesAndOpensTheHub()
     {
         string prefs = TempPrefs();

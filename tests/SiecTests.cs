@@ -26,6 +26,21 @@ public class SiecTests
         Assert.False(File.Exists(Path.Combine(dir, "oferta.sdp")) || File.Exists(Path.Combine(dir, "odpowiedz.sdp")));
     }
 
+    // A touch screen's first touch also comes as a left button press in the same frame (Unity's simulated mouse).
+    // Off a touch platform the touch controls stay hidden, so the touch serves nothing; nor may its press: were it
+    // left held, the guest opening the pause menu would let it go and serve on the host.
+    [Fact]
+    public void AGuestsFirstTouchOnItsServeLeavesNoButtonHeldThatServesOnPause()
+    {
+        string dir = TempDir();
+        using var host = new PlayerProcess("{\"trudnosc\":0}", null, "-siectest", "host", dir);   // an easy host, so the guest soon serves
+        using var guest = new PlayerProcess("{}", null, "-siectest", "guest", dir);
+        guest.WaitScreen("Zagrywka: przytrzymaj LPM", 600);
+        guest.Send("wait 0.5\nmouse down 0\ntouch down 1 200 500\nwait 0.3\ntouch up 1 200 500\nmouse up 0\nwait 0.5\nkey press Escape");
+        Assert.DoesNotContain(" km/h\"", host.WaitScreen(" km/h\"", 6, false));
+        Assert.Contains("button \"Wróć do gry\"", guest.WaitScreen("\"Wróć do gry\""));
+    }
+
     [Fact]
     public void InviteFromFriendsIsRefusedThenAcceptedAndTheGuestPlaysItsTeam()
     {

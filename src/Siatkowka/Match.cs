@@ -2527,7 +2527,8 @@ namespace Siatkowka
                     foreach (var kv in typKey)
                         if (inp.pressed.Contains(kv.Key))
                         {
-                            if (!c.triggered) { if (c.type != kv.Value) { c.type = kv.Value; Emit("attackType", new Ev { type = kv.Value, team = ut }); } }
+                            var t = c.jumpReq != null && kv.Value == "dolem" ? "kiwka" : kv.Value;
+                            if (!c.triggered) { if (c.type != t) { c.type = t; Emit("attackType", new Ev { type = t, team = ut }); } }
                             else if (kv.Value != "dolem") SetAttackType(kv.Value);
                         }
                     // miernik siły jak przy zagrywce

@@ -169,6 +169,7 @@ public class Trening {
     void BeginDrill(int i) {
         var m = match;
         var d = DRILLS[i];
+        todo = null;             // a skip drops what the old drill still had pending
         drill = i; rep = 0;
         m.ClearTraining();
         m.training = this;

@@ -135,7 +135,7 @@ namespace Siatkowka
                 if (Input.GetKeyDown(k.kc)) Press(k.code);
                 if (Input.GetKeyUp(k.kc)) Release(k.code);
             }
-            if (!touchMode)
+            if (!touchMode && Input.touchCount == 0)
             {
                 for (int i = 0; i < 3; i++)
                 {
