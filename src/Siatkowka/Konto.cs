@@ -219,8 +219,10 @@ public class Konto {
             // they stay and are retried at the next sign-in. A result queued while this request
             // was pending was not in it, so it stays queued.
             var reszta = Read(K_KOLEJKA);
-            if (reszta != null) foreach (var k in SUMOWANE) reszta[k] = Json.Num(reszta, k, 0) - Json.Num(kolejka, k, 0);
-            if (reszta != null && Json.Num(reszta, "rekord_treningu", 0) <= Json.Num(kolejka, "rekord_treningu", 0)) reszta["rekord_treningu"] = 0.0;
+            if (reszta != null) {
+                foreach (var k in SUMOWANE) reszta[k] = Json.Num(reszta, k, 0) - Json.Num(kolejka, k, 0);
+                if (Json.Num(reszta, "rekord_treningu", 0) <= Json.Num(kolejka, "rekord_treningu", 0)) reszta["rekord_treningu"] = 0.0;
+            }
             Save(K_STATY, null); Save(K_KOLEJKA, Empty(reszta) ? null : reszta);
             // With an empty info (session restore) Trim drops the leading space. For example, 4
             // guest matches gives "Dodaliśmy do konta mecze rozegrane na tym urządzeniu (4)."
