@@ -116,7 +116,7 @@ namespace SiatkowkaDemo
 
             if (Airborne)
             {
-                JumpV -= 9.81f * dt;
+                JumpV -= Ball.Gravity * dt;
                 JumpY += JumpV * dt;
                 // Landing resets both values to zero so Airborne turns false and Jump can be used
                 // again.
@@ -248,9 +248,8 @@ namespace SiatkowkaDemo
             {
                 // Same height as the bob base in Animate, which overwrites this position every
                 // frame.
-                var half = 2.3f;
                 marker = Court.Shape(PrimitiveType.Cube, "Znacznik gracza", body,
-                    new Vector3(0f, half, 0f), Vector3.one * 0.16f,
+                    new Vector3(0f, 2.3f, 0f), Vector3.one * 0.16f,
                     Court.Mat(new Color(1f, 0.85f, 0.2f), 0.2f)).transform;
             }
         }

@@ -121,7 +121,7 @@ namespace SiatkowkaDemo
                 Pos = next;
                 // Only the first floor contact of a live ball raises Landed, because Live is
                 // cleared here.
-                var deadly = Live;                         // odbitej od podłoża nie da się zbić
+                var wasLive = Live;                        // odbitej od podłoża nie da się zbić
                 Live = false;
                 Velocity = new Vector3(Velocity.x * 0.65f, -Velocity.y * 0.5f, Velocity.z * 0.65f);
                 // Small bounces are cut off; once rolling speed falls below 0.2 m/s the ball stops
@@ -131,7 +131,7 @@ namespace SiatkowkaDemo
                     Velocity.y = 0f;
                     if (new Vector2(Velocity.x, Velocity.z).sqrMagnitude < 0.04f) { Flying = false; }
                 }
-                if (deadly) { Landed?.Invoke(next); }
+                if (wasLive) { Landed?.Invoke(next); }
             }
             else
             {

@@ -75,8 +75,8 @@ namespace SiatkowkaDemo
                 Circle(jk, R * 0.45f, new Color(1f, 1f, 1f, 0.45f));
 
                 Vector2 ac = new Vector2(W * 0.86f, H * 0.72f);
-                // Matches JoyRadius so both controls are the same size, 12% of screen height.
-                float ar = H * 0.12f;
+                // JoyRadius, so both controls are the same size, 12% of screen height.
+                float ar = GameInput.JoyRadius;
                 string lab = match.ActionLabel;
                 // The action button is drawn only when the match supplies a label.
                 if (!string.IsNullOrEmpty(lab))

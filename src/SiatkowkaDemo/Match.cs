@@ -290,8 +290,8 @@ namespace SiatkowkaDemo
 		{
 			// Ends the toss once the ball is falling at or below 2.55 m, or after 2 s as a
 			// fallback, so a toss that never reaches that height still gets served.
-			bool tooSlow = GameBall.Velocity.y < 0f && GameBall.Pos.y <= 2.55f;
-			if (!tooSlow && phaseTime < 2f) return;
+			bool atHitHeight = GameBall.Velocity.y < 0f && GameBall.Pos.y <= 2.55f;
+			if (!atHitHeight && phaseTime < 2f) return;
 
 			Athlete server = CurrentServer;
 			float o = -server.SideSign;
@@ -421,17 +421,17 @@ namespace SiatkowkaDemo
 			if (Touches > 3) { AwardPoint(1 - a.Team, "Cztery odbicia!"); return; }
 
 			Vector3 bp = GameBall.Pos;
-			Vector3 target;
+			Vector3 velocity;
 			if (kind == HitKind.Spike)
 			{
 				a.UsedJumpHit = true;
 				Vector3 aim = a.Human ? AimFromInput(-o, false) : AiAttackTarget(a);
-				target = Ball.VelocityClearingNet(bp, aim, 0.34f, 1.6f, 0.08f);
+				velocity = Ball.VelocityClearingNet(bp, aim, 0.34f, 1.6f, 0.08f);
 				a.SetPose(Pose.SpikeHit, 0.45f);
 				lastAction = "spike";
-				// target is a launch velocity in m/s, so 20 m/s shows as 72 km/h; only attacks
+				// The launch velocity is in m/s, so 20 m/s shows as 72 km/h; only attacks
 				// above 55 km/h are announced.
-				float kmh = target.magnitude * 3.6f;
+				float kmh = velocity.magnitude * 3.6f;
 				if (kmh > 55f) Say(string.Format("Atak {0:0} km/h", kmh), 0.9f);
 			}
 			else
@@ -446,12 +446,11 @@ namespace SiatkowkaDemo
 
 				if (Touches == 1)
 				{
-					float o2 = o;
-					Vector3 spike = new Vector3(0.5f, 2.3f, o2 * 1.3f) + wobble;
+					Vector3 pass = new Vector3(0.5f, 2.3f, o * 1.3f) + wobble;
 					// The pass target is kept on the passer's own side, 0.6 to 4 m from the net,
 					// so wobble never sends the first touch over.
-					spike.z = ClampOwnSide(spike.z, o2, 0.6f, 4f);
-					target = Ball.VelocityViaApex(bp, spike, Mathf.Max(bp.y + 1.6f, 4.3f));
+					pass.z = ClampOwnSide(pass.z, o, 0.6f, 4f);
+					velocity = Ball.VelocityViaApex(bp, pass, Mathf.Max(bp.y + 1.6f, 4.3f));
 				}
 				else if (Touches == 2)
 				{
@@ -463,17 +462,17 @@ namespace SiatkowkaDemo
 						mx = UnityEngine.Random.value < 0.5f ? 2.7f : -2.7f;
 					Vector3 toss = new Vector3(mx, 3.0f, o * 0.9f) + wobble * 0.5f;
 					toss.z = ClampOwnSide(toss.z, o, 0.5f, 2f);
-					target = Ball.VelocityViaApex(bp, toss, 4.6f);
+					velocity = Ball.VelocityViaApex(bp, toss, 4.6f);
 				}
 				else
 				{
 					// Trzecie odbicie – przebicie w głąb boiska rywala.
 					Vector3 back = new Vector3(UnityEngine.Random.Range(-3f, 3f), 0f, -o * UnityEngine.Random.Range(5f, 8f));
-					target = Ball.VelocityClearingNet(bp, back, 1.2f, 2.6f, 0.4f);
+					velocity = Ball.VelocityClearingNet(bp, back, 1.2f, 2.6f, 0.4f);
 				}
 			}
 
-			GameBall.Launch(target, true);
+			GameBall.Launch(velocity, true);
 			Replan();
 		}
 
@@ -609,8 +608,8 @@ namespace SiatkowkaDemo
 			Vector3 bp = GameBall.Pos;
 			// The ball's landing point decides which side receives; if the ball never falls that
 			// low, a time of zero or less makes the current position stand in.
-			float a = Ball.TimeToHeight(bp, GameBall.Velocity, 0.105f);
-			Vector3 at = Ball.PositionAt(bp, GameBall.Velocity, Mathf.Max(a, 0f));
+			float fall = Ball.TimeToHeight(bp, GameBall.Velocity, Ball.Radius);
+			Vector3 at = Ball.PositionAt(bp, GameBall.Velocity, Mathf.Max(fall, 0f));
 			int t = at.z < 0f ? 0 : 1;
 			// A side that has already used three touches is not given a reception plan, since its
 			// next touch would be a fault.
@@ -785,7 +784,7 @@ namespace SiatkowkaDemo
 		{
 			if (Phase != Phase.Rally) return;
 			int side = p.z < 0f ? 0 : 1;
-			if (!Court.InCourt(p, 0.105f))
+			if (!Court.InCourt(p, Ball.Radius))
 			{
 				// An out ball counts against the last toucher; with no touch, it counts against
 				// the side where it landed.
