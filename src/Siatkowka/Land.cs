@@ -67,9 +67,9 @@ namespace Siatkowka
         public Clip clip;
         public JumpReq jumpReq;
         /// <summary>
-        /// Null when nothing is queued; otherwise holds a time and power pair to act on later.
+        /// Null when nothing is queued; otherwise holds a power and time pair to act on later.
         /// </summary>
-        public (float time, float power)? queued;
+        public (float power, float time)? queued;
     }
 
     public class TeamState

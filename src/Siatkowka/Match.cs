@@ -56,7 +56,7 @@ namespace Siatkowka
         public bool pc { get => localCtl.pc; set => localCtl.pc = value; }
         public Vector3 aim { get => localCtl.aim; set => localCtl.aim = value; }
         public Vector3 userMove { get => localCtl.move; set => localCtl.move = value; }
-        public (float at, bool holding, Plan plan, string typ, string key)? charge { get => localCtl.charge; set => localCtl.charge = value; }
+        public (float at, bool holding, Plan plan, string key, string type)? charge { get => localCtl.charge; set => localCtl.charge = value; }
         public Athlete controlled { get => localCtl.controlled; set => localCtl.controlled = value; }
         public Athlete userAttackCandidate => localCtl.attackCandidate;
         public string setPick => localCtl.setPick;
@@ -65,7 +65,7 @@ namespace Siatkowka
         public List<SetOption> setOptions => localCtl.setOptions;
         public Dictionary<string, bool> setAvail => localCtl.setAvail;
 
-        public Ctl H(int ti)
+        public Ctl HumanCtl(int ti)
         {
             if (ti < 0) return null;
             // Returns the controller for a team steered by a person or the remote side; computer
@@ -233,7 +233,7 @@ namespace Siatkowka
             var team = teams[ti];
             // Computer teams make a substitution after about 12% of points they lose, and only
             // within the six allowed.
-            if (team.subsUsed >= 6 || UnityEngine.Random.value > 0.12f) return;
+            if (team.subsUsed >= MAX_SUBS || UnityEngine.Random.value > 0.12f) return;
             // The current server is never taken off, because Server() reads order[0] during the
             // swap.
             var cands = team.players.Where(P => P != Server()).ToList();
@@ -262,7 +262,7 @@ namespace Siatkowka
         private void Later(float delay, Action fn) => scheduled.Add((time + delay, fn));
 
         // ---------- drużyny i sterowanie ----------
-        public bool IsUser(int ti) { var u = H(ti); return u != null && u.assist < 2; }
+        public bool IsUser(int ti) { var u = HumanCtl(ti); return u != null && u.assist < 2; }
 
         public readonly static Vector2 SET_ZONE = new Vector2(0.55f, 0.75f);
 
@@ -272,7 +272,7 @@ namespace Siatkowka
         };
         private static readonly Dictionary<string, float> CONTACT_EV = new Dictionary<string, float>
         {
-            ["bump"] = 0.38f, ["dive"] = 0.42f, ["set"] = 0.42f
+            ["bump"] = TIMING.leadBump, ["dive"] = TIMING.leadDive, ["set"] = TIMING.leadSet
         };
         private static readonly Dictionary<string, string> SPIKE_NAMES = new Dictionary<string, string>
         {
@@ -294,11 +294,11 @@ namespace Siatkowka
         /// Each computer team plays at the chosen difficulty when a person takes part; in a match
         /// with no people both use the hardest level, index 2.
         /// </summary>
-        private Difficulty Ai(int ti) => DIFFICULTY[(H(ti) == null && (userTeam >= 0 || remoteTeam >= 0)) ? difficulty : 2];
+        private Difficulty Ai(int ti) => DIFFICULTY[(HumanCtl(ti) == null && (userTeam >= 0 || remoteTeam >= 0)) ? difficulty : 2];
 
         public Athlete Server() => teams[serving].order[0];
 
-        private string CurrentServeType() => IsUser(serving) ? H(serving).serveType : aiServeType;
+        private string CurrentServeType() => IsUser(serving) ? HumanCtl(serving).serveType : aiServeType;
 
         public void ResetRally()
         {
@@ -425,7 +425,7 @@ namespace Siatkowka
             var dir = target - S.pos; dir.y = 0; dir.Normalize();
             S.ClearFacePoint();
             Vector3 face = target;
-            Func<Vector3, float, Vector3> iH = (Vector3 feet, float feetY) =>
+            Func<Vector3, float, Vector3> contactAt = (Vector3 feet, float feetY) =>
             {
                 var l = S.ContactLocal(type == "jump" ? "serveJump" : "serveFloat");
                 return new Vector3(feet.x + dir.x * l.z + dir.z * l.x, feetY + l.y, feet.z + dir.z * l.z - dir.x * l.x);
@@ -434,10 +434,10 @@ namespace Siatkowka
             {
                 var feet = S.pos + dir * 2.3f;
                 var hop = feet + dir * 0.55f;
-                var contact = iH(feet + dir * 0.525f, 0.75f);
+                var contact = contactAt(feet + dir * 0.525f, ATHLETE.serveJump);
                 S.Play("serveJump", new ActionOpts
                 {
-                    jump = 0.75f, face = face,
+                    jump = ATHLETE.serveJump, face = face,
                     warp = new List<Warp>
                     {
                         new Warp{ t0=0.55f, t1=1.20f, to=feet, cap=3.0f },
@@ -450,7 +450,7 @@ namespace Siatkowka
             else
             {
                 var feet = S.pos + dir * 0.45f;
-                var contact = iH(feet, 0f);
+                var contact = contactAt(feet, 0f);
                 S.Play("serveFloat", new ActionOpts
                 {
                     face = face,
@@ -483,14 +483,13 @@ namespace Siatkowka
             var contact = S.ContactPoint(type == "jump" ? "serveJump" : "serveFloat");
             if (Vector3.Distance(contact, b.p) < 0.5f) b.p = contact;
             var tgt = target;
-            int srv = S.stats.srv;
             // rozrzut rośnie z siłą zagrywki i maleje z umiejętnością zagrywającego
-            float spread = (0.35f + Mathf.Pow(power, 4f) * 1.1f) * (1.35f - srv / 99f * 0.7f);
+            float spread = (0.35f + Mathf.Pow(power, 4f) * 1.1f) * (1.35f - S.stats.srv / 99f * 0.7f);
             tgt.x += Cfg.Rand(-spread, spread);
             tgt.z += Cfg.Rand(-spread, spread);
             // Serves above 0.9 power drift long, up to 1.8 at full power.
             if (power > 0.9f) tgt.x += -st.side * Cfg.Rand(0f, (power - 0.9f) * 18f);
-            tgt.y = 0.105f;
+            tgt.y = PHYS.ballR;
             var dir = new Vector3(tgt.x - b.p.x, 0, tgt.z - b.p.z).normalized;
 
             float T;
@@ -552,7 +551,7 @@ namespace Siatkowka
         public Vector3 ClampAim(int targetTeam)
         {
             var st = teams[targetTeam];
-            var a = (H(1 - targetTeam) ?? localCtl).aim;
+            var a = (HumanCtl(1 - targetTeam) ?? localCtl).aim;
             // Aim stays on the target side, 0.8 to 10 deep and within ±6 in z.
             float ax = Cfg.Clamp(a.x * st.side, 0.8f, 10f);
             a.x = ax * st.side;
@@ -572,7 +571,7 @@ namespace Siatkowka
                 probe.p = from; probe.v = v; probe.spin = spin; probe.wobble = 0; probe.age = 0;
                 // The probe stops at the net plane or the floor; clearing needs the height there
                 // above 2.535 plus margin.
-                var over = BallPhysics.Predict(probe, 4f, (s, t) => s.p.x * side <= 0f || s.p.y <= 0.105f, 1f / 120f);
+                var over = BallPhysics.Predict(probe, 4f, (s, t) => s.p.x * side <= 0f || s.p.y <= PHYS.ballR, 1f / 120f);
                 if (over != null && over.Value.p.y > 2.535f + margin) break;
                 // Flight time grows by 0.07 up to 14 times, about one extra second; after that the
                 // last solution is used even if it does not clear.
@@ -625,15 +624,15 @@ namespace Siatkowka
             Prediction? contact = null;
 
             // piłka po przyjęciu leci na drugą stronę, ale drużyna może ją jeszcze dograć u siebie
-            int broke = touch.team;
-            if (broke >= 0 && broke != lands && touch.hits < 3 &&
+            int touchTeam = touch.team;
+            if (touchTeam >= 0 && touchTeam != lands && touch.hits < 3 &&
                 (lastKind == "receive" || lastKind == "free"))
             {
-                var st2 = teams[broke];
+                var st2 = teams[touchTeam];
                 // After one touch a set contact at 2.45 is tested; otherwise bump height 0.85.
                 float h2 = touch.hits == 1 ? 2.45f : 0.85f;
                 var pd = BallPhysics.PredictDescent(ball, h2, st2.side);
-                if (pd != null && pd.Value.p.y > 0.115f && pd.Value.p.x * st2.side > 0.05f) { lands = broke; contact = pd; }
+                if (pd != null && pd.Value.p.y > 0.115f && pd.Value.p.x * st2.side > 0.05f) { lands = touchTeam; contact = pd; }
             }
             var st = teams[lands];
             if (st.passive) { possession = lands; return; }
@@ -739,8 +738,8 @@ namespace Siatkowka
         {
             // The setter always sets when able; he is skipped only after he made the first touch
             // himself or is inactive.
-            var user = team.players.FirstOrDefault(P => P.role == "S");
-            if (user != null && user != lastToucher && !user.inactive) return user;
+            var setter = team.players.FirstOrDefault(P => P.role == "S");
+            if (setter != null && setter != lastToucher && !setter.inactive) return setter;
             Athlete best = null; float bd = float.PositiveInfinity;
             foreach (var P in team.players)
             {
@@ -767,10 +766,10 @@ namespace Siatkowka
             if (pl.kind == "attack") { UpdateAttack(pl); return; }
 
             var player = pl.player;
-            bool sprint = IsUser(pl.team) && player.controlled;
+            bool userControlled = IsUser(pl.team) && player.controlled;
             if (pl.triggered || pl.done) return;  // akcja już rozpoczęta
 
-            bool manual = sprint && H(pl.team).assist == 0 && !pl.reflex;
+            bool manual = userControlled && HumanCtl(pl.team).assist == 0 && !pl.reflex;
             if (!manual) player.target = pl.stand;
             player.speedMax = player.SprintSpeed;
 
@@ -872,13 +871,13 @@ namespace Siatkowka
             if (pl.kind == "free" && pl.bumpOver && IsUser(ti))
             {
                 var tg = ClampAim(1 - ti);
-                target = new Vector3(Cfg.Sign(tg.x) * Cfg.Clamp(Mathf.Abs(tg.x), 3.5f, 8f), 0.105f, Cfg.Clamp(tg.z, -4f, 4f));
+                target = new Vector3(Cfg.Sign(tg.x) * Cfg.Clamp(Mathf.Abs(tg.x), 3.5f, 8f), PHYS.ballR, Cfg.Clamp(tg.z, -4f, 4f));
                 tof = 1.7f;
             }
             else if (pl.kind == "free")
             {
                 target = Cfg.ToWorld(-st.side, Cfg.Rand(4.5f, 7.5f), Cfg.Rand(-3f, 3f));
-                target.y = 0.105f; tof = 1.9f;
+                target.y = PHYS.ballR; tof = 1.9f;
             }
             else if (q < 0.28f)   // nieudane przyjęcie – piłka leci przypadkowo
             {
@@ -931,7 +930,7 @@ namespace Siatkowka
                     var pick = PcSetChoice(team, P);
                     if (pick != null) return pick;
                 }
-                var ctl = H(ti);
+                var ctl = HumanCtl(ti);
                 // typ wystawy wybrany przez gracza
                 string user = ctl.userSetType ?? "wing";
                 if (user == "dump" && inFront) return new SetOption { type = "dump" };
@@ -983,14 +982,14 @@ namespace Siatkowka
             float s = team.side;
             var fronts = FrontAttackers(team).Where(A => A != setter).ToList();
             var laneZ = new Func<Athlete, float>(A => LaneZ(team, A) * s);
-            var si = fronts.Where(A => A.role != "MB").Where(A => laneZ(A) > 0.5f).OrderByDescending(laneZ).FirstOrDefault();
-            var sd = fronts.Where(A => A.role != "MB").Where(A => laneZ(A) < -0.5f).OrderBy(laneZ).FirstOrDefault();
+            var left = fronts.Where(A => A.role != "MB").Where(A => laneZ(A) > 0.5f).OrderByDescending(laneZ).FirstOrDefault();
+            var right = fronts.Where(A => A.role != "MB").Where(A => laneZ(A) < -0.5f).OrderBy(laneZ).FirstOrDefault();
             var mid = fronts.FirstOrDefault(A => A.role == "MB");
             var pipe = PipeAttacker(team, setter);
             var o = new List<SetOption>();
-            if (si != null) o.Add(new SetOption { pick = "left", key = "1", label = "Lewe skrzydło", type = "wing", A = si });
+            if (left != null) o.Add(new SetOption { pick = "left", key = "1", label = "Lewe skrzydło", type = "wing", A = left });
             if (mid != null) o.Add(new SetOption { pick = "quick", key = "2", label = "Krótka", type = "quick", A = mid });
-            if (sd != null) o.Add(new SetOption { pick = "right", key = "3", label = "Prawe skrzydło", type = "wing", A = sd });
+            if (right != null) o.Add(new SetOption { pick = "right", key = "3", label = "Prawe skrzydło", type = "wing", A = right });
             if (pipe != null) o.Add(new SetOption { pick = "pipe", key = "4", label = "Druga linia", type = "pipe", A = pipe });
             if (setter != null && InFront(team, setter))
                 o.Add(new SetOption { pick = "dump", key = "Q", label = "Kiwka rozgr.", type = "dump", A = setter });
@@ -1023,7 +1022,7 @@ namespace Siatkowka
         private SetOption PcSetChoice(TeamState team, Athlete setter)
         {
             var opts = PcSetOptions(team, setter);
-            var pick = H(team.index)?.setPick;
+            var pick = HumanCtl(team.index)?.setPick;
             var chosen = pick != null ? opts.FirstOrDefault(x => x.pick == pick) : null;
             if (chosen == null) chosen = new[] { "left", "right", "quick", "pipe" }
                 .Select(k => opts.FirstOrDefault(x => x.pick == k)).FirstOrDefault(x => x != null);
@@ -1035,12 +1034,12 @@ namespace Siatkowka
             int ti = pl.team;
             var b = ball;
             var opp = teams[1 - ti];
-            var ctl = H(ti);
+            var ctl = HumanCtl(ti);
             float z = IsUser(ti) ? Cfg.Clamp(ctl.aim.z, -3.8f, 3.8f) : Cfg.Rand(-3f, 3f);
             float depth = IsUser(ti) ? Cfg.Clamp(Mathf.Abs(ctl.aim.x), 1f, 4f) : Cfg.Rand(1f, 2.4f);
             var tgt = Cfg.ToWorld(opp.side, depth, 0f);
             tgt.z = z + Cfg.Rand(-0.5f, 0.5f) * (1.2f - q);
-            tgt.y = 0.105f;
+            tgt.y = PHYS.ballR;
             b.spin = Vector3.zero;
             b.v = LaunchOverNet(b.p, tgt, 0.75f, b.spin, 0.12f);
             touch = (ti, 3);
@@ -1059,7 +1058,7 @@ namespace Siatkowka
             var st = teams[ti];
             var b = ball;
             var opt = ChooseSet(st, P, q);
-            var ctl = H(ti);
+            var ctl = HumanCtl(ti);
             if (ctl != null) ctl.userSetType = null;
             float precision = -1f;
             if (fourKeys && IsUser(ti))
@@ -1081,7 +1080,7 @@ namespace Siatkowka
             if (ctl != null) ctl.setPick = null;
             float T = quick ? 0.95f : pipe ? 1.5f : A.role == "OH" ? 1.55f : 1.45f;
             var clip = quick
-                ? new Clip { name = "spikeQuick", takeoff = 0.3f, lead = 0.74f }
+                ? new Clip { name = "spikeQuick", takeoff = 0.3f, lead = TIMING.spikeContact }
                 : new Clip { name = "spike", takeoff = 0.78f, lead = 1.22f };
             q = Cfg.Clamp(q * (0.82f + P.stats.set / 99f * 0.24f), 0f, 1f);
             // The set is aimed at the attacker's jump peak plus hand height, 0.9 off the net, or
@@ -1124,7 +1123,7 @@ namespace Siatkowka
             if (user && fourKeys) { UpdatePcAttack(pl); return; }
             // Once triggered the computer attack is left to its action.
             if (pl.triggered) return;
-            if (!user || !A.controlled || !(H(pl.team).move.sqrMagnitude > 0.01f))
+            if (!user || !A.controlled || !(HumanCtl(pl.team).move.sqrMagnitude > 0.01f))
             {
                 float back = pl.clip.name == "spike" ? 3.4f : 2.4f;
                 float off = A.role == "OH" ? (Cfg.Sign(pl.p.z) == 0f ? 1f : Cfg.Sign(pl.p.z)) * 1.1f : 0f;
@@ -1133,9 +1132,9 @@ namespace Siatkowka
             A.speedMax = A.SprintSpeed;
             A.stance = "ready";
             A.SetFacePointBall();
-            if (pl.queued != null && time >= pl.queued.Value.Item2)
+            if (pl.queued != null && time >= pl.queued.Value.time)
             {
-                TriggerSpike(pl, pl.queued.Value.Item1, pl.type ?? "mocny");
+                TriggerSpike(pl, pl.queued.Value.power, pl.type ?? "mocny");
                 return;
             }
             if (!user && time >= pl.t - pl.lead + pl.aiDelay)
@@ -1173,7 +1172,7 @@ namespace Siatkowka
             }
             float jumpAt = PcJumpTime(pl);
             var req = pl.jumpReq;
-            if (H(pl.team).assist >= 1)
+            if (HumanCtl(pl.team).assist >= 1)
             {
                 if (time >= jumpAt - 0.001f)
                 {
@@ -1278,7 +1277,7 @@ namespace Siatkowka
                 pl.timingErr = err;
                 // With assist, early presses get 0.5 s of grace before any penalty and late ones
                 // count half.
-                pl.timingEff = H(pl.team).assist >= 1
+                pl.timingEff = HumanCtl(pl.team).assist >= 1
                     ? (err < 0f ? Mathf.Min(0f, err + 0.5f) * 0.5f : err * 0.5f)
                     : err;
             }
@@ -1309,7 +1308,7 @@ namespace Siatkowka
                     if (B == null || (IsUser(bl.team) && B == bl.primary)) continue;
                     // Blockers jump about 0.54 s before contact, with a spread that grows with
                     // blockTiming for weaker levels.
-                    Later(until - 0.54f + Cfg.Rand(-0.1f, 0.16f) * Ai(bl.team).blockTiming, () => JumpBlock(B));
+                    Later(until - TIMING.blockPeak + Cfg.Rand(-0.1f, 0.16f) * Ai(bl.team).blockTiming, () => JumpBlock(B));
                 }
             Emit("spikeStart", new Ev { team = pl.team, attacker = A, power = pl.power, type = pl.type });
         }
@@ -1324,7 +1323,7 @@ namespace Siatkowka
             if (pd == null || pd.Value.p.x * st.side < 0.2f) return false;
             A.action = null;
             A.target = A.pos;
-            var ctl = H(pl.team);
+            var ctl = HumanCtl(pl.team);
             if (ctl != null) ctl.charge = null;
             plan = new Plan
             {
@@ -1336,7 +1335,7 @@ namespace Siatkowka
             return true;
         }
 
-        private float PressTime(int ti) => time - (H(ti)?.lag ?? 0f);
+        private float PressTime(int ti) => time - (HumanCtl(ti)?.lag ?? 0f);
 
         private void RequestJump(Plan pl, float power, string type)
         {
@@ -1349,7 +1348,7 @@ namespace Siatkowka
             float at = PressTime(pl.team);
             pl.jumpReq = new JumpReq { time = at, power = power, type = type };
             pl.type = type;
-            if (H(pl.team).assist >= 1 && at < PcJumpTime(pl) - 0.03f)
+            if (HumanCtl(pl.team).assist >= 1 && at < PcJumpTime(pl) - 0.03f)
                 Emit("spikeQueued", new Ev { type = type, team = pl.team });
         }
 
@@ -1369,7 +1368,7 @@ namespace Siatkowka
             float speed = 1f;
             pl.timingErr = time - (pl.t - pl.lead);
             pl.late = Mathf.Max(0f, pl.timingErr);
-            if (IsUser(pl.team) && H(pl.team).assist >= 1 && pl.late > 0.02f)
+            if (IsUser(pl.team) && HumanCtl(pl.team).assist >= 1 && pl.late > 0.02f)
             {
                 // Late assisted starts run the approach faster to catch up at most half the
                 // takeoff; 40% of the caught-up time still counts as lateness.
@@ -1416,7 +1415,7 @@ namespace Siatkowka
                 foreach (var B in new[] { bl.primary, bl.secondary })
                 {
                     if (B == null || (IsUser(bl.team) && B == bl.primary)) continue;
-                    Later(pl.lead - 0.54f + Cfg.Rand(-0.1f, 0.16f) * Ai(bl.team).blockTiming, () => JumpBlock(B));
+                    Later(pl.lead - TIMING.blockPeak + Cfg.Rand(-0.1f, 0.16f) * Ai(bl.team).blockTiming, () => JumpBlock(B));
                 }
             Emit("spikeStart", new Ev { team = pl.team, attacker = A, power = power, type = type });
         }
@@ -1522,7 +1521,7 @@ namespace Siatkowka
                 T = 1.05f;
                 spinK = 4f;
             }
-            tgt.y = 0.105f;
+            tgt.y = PHYS.ballR;
             var dir = new Vector3(tgt.x - b.p.x, 0f, tgt.z - b.p.z).normalized;
             b.spin = Vector3.Cross(UP, dir) * spinK;
             b.age = 0f;
@@ -1723,11 +1722,11 @@ namespace Siatkowka
                     }
                 }
             }
-            float netTop = 2.43f;
-            float netBottom = netTop - 1f;
+            float netTop = COURT.netTop;
+            float netBottom = netTop - COURT.netHeight;
             // A ball whose body overlaps the net band, top 2.43 and one metre deep, hits the net;
             // near the tape it may roll over as a netcord.
-            if (b.p.y - 0.105f < netTop && b.p.y + 0.105f > netBottom)
+            if (b.p.y - PHYS.ballR < netTop && b.p.y + PHYS.ballR > netBottom)
             {
                 if (b.p.y > netTop - 0.042f && UnityEngine.Random.value < 0.5f)
                 {
@@ -1755,7 +1754,7 @@ namespace Siatkowka
                 Emit("spikeThrough", new Ev { team = spiked.team, at = b.p });
             }
             // A ball passing fully under the net band counts as a point for the other team.
-            if (b.p.y + 0.105f <= netBottom && b.p.y > 0f)
+            if (b.p.y + PHYS.ballR <= netBottom && b.p.y > 0f)
                 EndRally(1 - touch.team, "pod siatką", b.p);
         }
 
@@ -1819,7 +1818,7 @@ namespace Siatkowka
             // floor hits are not skipped on long frames.
             while (left > 1e-7f)
             {
-                float h = Mathf.Min(1f / 240f, left);
+                float h = Mathf.Min(PHYS.substep, left);
                 left -= h;
                 float prevX = b.p.x;
                 BallPhysics.Step(b, h);
@@ -1831,13 +1830,13 @@ namespace Siatkowka
                     CheckContact();
                     // ballLive is checked again because the net cross or a contact may have ended
                     // the rally during this substep.
-                    if (ballLive && b.p.y <= 0.105f) OnFloor();
+                    if (ballLive && b.p.y <= PHYS.ballR) OnFloor();
                 }
                 // 0.105 is the height of the ball centre above the floor; the bounce keeps 62% of
                 // vertical speed and 72% of horizontal speed.
-                if (b.p.y <= 0.105f)
+                if (b.p.y <= PHYS.ballR)
                 {
-                    b.p.y = 0.105f;
+                    b.p.y = PHYS.ballR;
                     if (b.v.y < 0f)
                     {
                         if (b.v.y < -1f) Emit("bounce", new Ev { vy = -b.v.y, at = b.p });
@@ -1907,7 +1906,7 @@ namespace Siatkowka
                     {
                         at = new Vector3(b.p.x, 0f, b.p.z), signed = gap, isIn = gap >= 0f, time = time,
                         line = end ? "końcowa" : "boczna", axis = end ? "x" : "z",
-                        linePos = end ? Cfg.Sign(b.p.x) * 9f : Cfg.Sign(b.p.z) * 4.5f
+                        linePos = end ? Cfg.Sign(b.p.x) * COURT.halfLen : Cfg.Sign(b.p.z) * COURT.halfWid
                     };
             }
             EndRally(winner, reason, b.p);
@@ -2153,7 +2152,7 @@ namespace Siatkowka
                 var opt = PcSetChoice(team, setter);
                 return opt == null ? ("left", null, false) : (opt.pick, opt.A, true);
             }
-            var ctl = H(team.index) ?? localCtl;
+            var ctl = HumanCtl(team.index) ?? localCtl;
             string user = ctl.userSetType ?? "wing";
             var fronts = FrontAttackers(team).Where(A => A != setter).ToList();
             Athlete A = null;
@@ -2179,7 +2178,7 @@ namespace Siatkowka
             localCtl.setPreview = null; localCtl.setOptions = null;
             for (int ti = 0; ti < 2; ti++)
             {
-                var u = H(ti);
+                var u = HumanCtl(ti);
                 if (u == null) continue;
                 u.setPreview = null; u.setOptions = null;
                 var pl = plan;
@@ -2203,7 +2202,7 @@ namespace Siatkowka
             if (userTeam < 0) { localCtl.controlled = null; localCtl.attackCandidate = null; }
             for (int ti = 0; ti < 2; ti++)
             {
-                var u = H(ti);
+                var u = HumanCtl(ti);
                 if (u == null) continue;
                 Athlete sel = null;
                 u.attackCandidate = null;
@@ -2245,7 +2244,7 @@ namespace Siatkowka
 
         void ApplyManual()
         {
-            for (int ti = 0; ti < 2; ti++) { var u = H(ti); if (u != null) ApplyManualFor(u); }
+            for (int ti = 0; ti < 2; ti++) { var u = HumanCtl(ti); if (u != null) ApplyManualFor(u); }
         }
 
         void ApplyManualFor(Ctl c)
@@ -2447,7 +2446,7 @@ namespace Siatkowka
 
         void HandleInput(InputState inp, int ut)
         {
-            var C = H(ut);
+            var C = HumanCtl(ut);
             float Held(string code, float t0) => inp.held.TryGetValue(code, out float held) ? realTime - held : t0;
             if (C == null || C.assist >= 2) return;
             bool md = inp.pressed.Contains("Mouse0"), mu = inp.released.Contains("Mouse0"), jd = inp.pressed.Contains("Space");
@@ -2461,7 +2460,7 @@ namespace Siatkowka
                     var ch = C.charge.Value;
                     // The release time is taken from the held duration, so press lag does not
                     // change the power.
-                    C.charge = (Held("Mouse0", ch.Item1), ch.Item2, ch.Item3, ch.Item4, ch.Item5);
+                    C.charge = (Held("Mouse0", ch.at), ch.holding, ch.plan, ch.key, ch.type);
                     float p = ChargePower(C); C.charge = null;
                     StartServe(p, ClampAim(1 - ut));
                 }
@@ -2484,15 +2483,15 @@ namespace Siatkowka
             }
 
             // ---------- przyjęcie i wystawa ----------
-            var c = plan;
-            if (c != null && c.team == ut && (c.kind == "receive" || c.kind == "set") && ballLive)
+            var pl = plan;
+            if (pl != null && pl.team == ut && (pl.kind == "receive" || pl.kind == "set") && ballLive)
             {
                 // klawisze 1–4 i Q wybierają wystawę; niedostępna opcja jest tylko zgłaszana
                 foreach (var (key, name) in new[] { ("Digit1", "left"), ("Digit2", "quick"), ("Digit3", "right"), ("Digit4", "pipe"), ("KeyQ", "dump") })
                 {
                     if (!inp.pressed.Contains(key)) continue;
                     var st = teams[ut];
-                    var setter = c.kind == "set" ? c.player : st.players.FirstOrDefault(P => P.role == "S");
+                    var setter = pl.kind == "set" ? pl.player : st.players.FirstOrDefault(P => P.role == "S");
                     bool ok = PcSetOptions(st, setter).Any(o => o.pick == name);
                     if (ok)
                     {
@@ -2513,7 +2512,7 @@ namespace Siatkowka
                 }
             }
             // ---------- atak: typ uderzenia i moment wyskoku ----------
-            if (c != null && c.kind == "attack" && c.team == ut && ballLive)
+            if (pl != null && pl.kind == "attack" && pl.team == ut && ballLive)
             {
                 var typKey = new Dictionary<string, string>
                 {
@@ -2521,44 +2520,44 @@ namespace Siatkowka
                 };
                 // Type and power can be chosen before the jump request, or after an automatic jump
                 // still waiting for a press.
-                bool canPick = c.awaitPress || (!c.triggered && c.jumpReq == null);
+                bool canPick = pl.awaitPress || (!pl.triggered && pl.jumpReq == null);
                 if (C.pc)
                 {
                     foreach (var kv in typKey)
                         if (inp.pressed.Contains(kv.Key))
                         {
-                            var t = c.jumpReq != null && kv.Value == "dolem" ? "kiwka" : kv.Value;
-                            if (!c.triggered) { if (c.type != t) { c.type = t; Emit("attackType", new Ev { type = t, team = ut }); } }
+                            var t = pl.jumpReq != null && kv.Value == "dolem" ? "kiwka" : kv.Value;
+                            if (!pl.triggered) { if (pl.type != t) { pl.type = t; Emit("attackType", new Ev { type = t, team = ut }); } }
                             else if (kv.Value != "dolem") SetAttackType(kv.Value);
                         }
                     // miernik siły jak przy zagrywce
-                    if (md && canPick) C.charge = (realTime, false, c, null, null);
-                    if (mu && C.charge != null && C.charge.Value.Item3 == c)
+                    if (md && canPick) C.charge = (realTime, false, pl, null, null);
+                    if (mu && C.charge != null && C.charge.Value.plan == pl)
                     {
                         var ch = C.charge.Value;
-                        C.charge = (Held("Mouse0", ch.Item1), ch.Item2, ch.Item3, ch.Item4, ch.Item5);
+                        C.charge = (Held("Mouse0", ch.at), ch.holding, ch.plan, ch.key, ch.type);
                         float p = ChargePower(C); C.charge = null;
-                        string typ = c.type ?? "mocny";
-                        if (c.awaitPress) LatePress(c, p, typ == "dolem" ? "kiwka" : typ);
-                        else if (!c.triggered && c.jumpReq == null) RequestJump(c, p, typ);
+                        string typ = pl.type ?? "mocny";
+                        if (pl.awaitPress) LatePress(pl, p, typ == "dolem" ? "kiwka" : typ);
+                        else if (!pl.triggered && pl.jumpReq == null) RequestJump(pl, p, typ);
                     }
                     return;
                 }
                 foreach (var kv in typKey)
                     if (inp.pressed.Contains(kv.Key))
                     {
-                        if (canPick && (C.charge == null || C.charge.Value.Item3 != c))
-                            C.charge = (realTime, false, c, kv.Key, kv.Value);
-                        else if (c.triggered && kv.Value != "dolem") SetAttackType(kv.Value);
+                        if (canPick && (C.charge == null || C.charge.Value.plan != pl))
+                            C.charge = (realTime, false, pl, kv.Key, kv.Value);
+                        else if (pl.triggered && kv.Value != "dolem") SetAttackType(kv.Value);
                     }
-                if (C.charge != null && C.charge.Value.Item3 == c && C.charge.Value.Item4 != null && inp.released.Contains(C.charge.Value.Item4))
+                if (C.charge != null && C.charge.Value.plan == pl && C.charge.Value.key != null && inp.released.Contains(C.charge.Value.key))
                 {
                     var ch = C.charge.Value;
-                    C.charge = (Held(ch.Item4, ch.Item1), ch.Item2, ch.Item3, ch.Item4, ch.Item5);
+                    C.charge = (Held(ch.key, ch.at), ch.holding, ch.plan, ch.key, ch.type);
                     float p = ChargePower(C);
                     C.charge = null;
-                    if (c.awaitPress) LatePress(c, p, ch.Item5 == "dolem" ? "kiwka" : ch.Item5);
-                    else if (!c.triggered && c.jumpReq == null) RequestJump(c, p, ch.Item5);
+                    if (pl.awaitPress) LatePress(pl, p, ch.type == "dolem" ? "kiwka" : ch.type);
+                    else if (!pl.triggered && pl.jumpReq == null) RequestJump(pl, p, ch.type);
                 }
                 return;
             }
