@@ -53,7 +53,7 @@ public class Arena
     readonly List<Mesh> netMeshes = new List<Mesh>();
     readonly List<Vector3[]> netBase = new List<Vector3[]>();
     Vector3 netAt; float netPush, netT = -1f;
-    const float NET_Y = 2.43f - 0.5f;   // środek płata siatki (górna taśma na 2,43 m)
+    const float NET_Y = COURT.netTop - COURT.netHeight / 2;   // środek płata siatki (górna taśma na 2,43 m)
 
     static readonly Dictionary<string, Texture2D> flags = new Dictionary<string, Texture2D>();
     Transform textRoot;
@@ -257,11 +257,11 @@ public class Arena
         // Cutoff 0.35 discards the transparent tile centre (alpha 0) and keeps the cords (alpha
         // 255).
         netMat.SetFloat("_Cutoff", 0.35f);
-        foreach (float z in new[] { Mathf.PI / 2, -Mathf.PI / 2 })
+        foreach (float yaw in new[] { Mathf.PI / 2, -Mathf.PI / 2 })
         {
             // The two sheets face opposite ways (±90° about Y), so the net shows from both sides.
             // MarkDynamic is there because UpdateNet rewrites their vertices.
-            var g = NetGrid(NL, 1.0f, 48, 8).RotateY(z).ToMesh("siatka"); g.MarkDynamic();
+            var g = NetGrid(NL, 1.0f, 48, 8).RotateY(yaw).ToMesh("siatka"); g.MarkDynamic();
             Js.Mesh(g, netMat, root, 0, NET_Y, 0, true, "Siatka");
             // Mesh.vertices returns a copy, so netBase holds the rest pose independently of later
             // writes to the mesh.
@@ -273,7 +273,7 @@ public class Arena
         Box("Taśma dolna", new Vector3(0, 1.455f, 0), new Vector3(0.012f, 0.05f, NL), tapeMat);
         var tapeStripe = Js.Mat(Color.white, 0.5f);
         tapeStripe.mainTexture = Stripes();
-        foreach (float dz in new[] { -4.5f, 4.5f })
+        foreach (float dz in new[] { -COURT.antennaZ, COURT.antennaZ })
         {
             Box("Taśma boczna", new Vector3(0, NET_Y, dz), new Vector3(0.02f, 1f, 0.05f), tapeMat);
             // biało-czerwone antenki nad taśmami bocznymi
@@ -282,12 +282,12 @@ public class Arena
         }
         var postMat = Js.Mat(Js.Hex(0xb8bec8), 0.35f);
         var capMat = Js.Mat(Js.Hex(0x1c3f7a), 0.8f);
-        foreach (float dz in new[] { -5.5f, 5.5f })
+        foreach (float dz in new[] { -COURT.postZ, COURT.postZ })
         {
             Js.Mesh(Geo.Cylinder(0.05f, 0.05f, 2.6f, 12, false).ToMesh("słupek"), postMat, root, 0, 1.3f, dz, true, "Słupek");
             Js.Mesh(Geo.Cylinder(.16f, .16f, 1.9f, 16, false).ToMesh("osłona"), capMat, root, 0, 0.95f, dz, true, "Osłona");
             // linka od końca siatki do słupka
-            Box("Linka", new Vector3(0, 2.41f, Cfg.Sign(dz) * (NL / 2 + (5.5f - NL / 2) / 2)), new Vector3(0.008f, 0.008f, 5.5f - NL / 2), postMat);
+            Box("Linka", new Vector3(0, 2.41f, Cfg.Sign(dz) * (NL / 2 + (COURT.postZ - NL / 2) / 2)), new Vector3(0.008f, 0.008f, COURT.postZ - NL / 2), postMat);
         }
 
         var chairMat = Js.Mat(Js.Hex(0x2b2f38), 0.7f);
@@ -353,12 +353,12 @@ public class Arena
                 topY = Mathf.Max(topY, sh);
                 if (alongZ) Box("Stopień", new Vector3(0, sh - 0.45f / 2, sign * dist), new Vector3(len, 0.45f, 0.85f), standMat);
                 else Box("Stopień", new Vector3(sign * dist, sh - 0.45f / 2, 0), new Vector3(0.85f, 0.45f, len), standMat);
-                for (float pi = -len / 2 + .4f; pi < len / 2 - .3f; pi += .56f)
+                for (float along = -len / 2 + .4f; along < len / 2 - .3f; along += .56f)
                 {
                     // Skips seats within 0.5 m of a multiple of SEG. These gaps are where the
                     // stair strips below are laid, so seats and stairs do not overlap.
-                    if (Mathf.Abs(Mathf.Repeat(pi + SEG / 2, SEG) - SEG / 2) < .5f) continue;
-                    var at = alongZ ? new Vector3(pi, sh, sign * dist) : new Vector3(sign * dist, sh, pi);
+                    if (Mathf.Abs(Mathf.Repeat(along + SEG / 2, SEG) - SEG / 2) < .5f) continue;
+                    var at = alongZ ? new Vector3(along, sh, sign * dist) : new Vector3(sign * dist, sh, along);
                     fans.Seat(at, yaw, (g % 2 == 0) ? seatA : seatB);
                     // Every seat gets a chair, but a fan sits in it only with probability d.crowd.
                     // A 0.88 occupancy leaves about one seat in eight empty. The ±4 cm jitter
@@ -392,7 +392,7 @@ public class Arena
         Js.Mesh(crowdMesh, Tpl("KolorWierzcholka"), root, 0, 0, 0, false, "Publiczność");
 
         // dalej: galeria, pierścień LED, ściany hali, konstrukcja dachu i reflektory
-        float u = topY + 1.6f;
+        float galleryY = topY + 1.6f;
         var walkMat = Js.Mat(Js.Hex(0x0c0f15), 0.6f);
         // pierścień LED na galerii nad trybunami
         var ledRing = new Material(Tpl("Swiecacy")) { mainTexture = Gradient(d.led1, d.led0) };
@@ -403,12 +403,12 @@ public class Arena
         float GL = 10.2f + d.rowsLong * .85f + .3f, GE = 15.5f + d.rowsEnd * .85f + .3f;
         foreach (float sg in new[] { -1f, 1f })
         {
-            Box("Galeria", new Vector3(0, u, sg * GL), new Vector3(2 * GE + 1, 1.2f, 0.4f), walkMat, false);
+            Box("Galeria", new Vector3(0, galleryY, sg * GL), new Vector3(2 * GE + 1, 1.2f, 0.4f), walkMat, false);
             // The LED strip sits 0.21 m in from the gallery centre, just in front of its 0.4
             // m-thick face.
-            Js.Mesh(Geo.Plane(2 * GE + 1, .7f).RotateY(sg > 0 ? Mathf.PI : 0).ToMesh("pierścień LED"), ledRing, root, 0, u, sg * (GL - .21f), false, "Pierścień LED");
-            Box("Galeria", new Vector3(sg * GE, u, 0), new Vector3(.4f, 1.2f, 2 * GL), walkMat, false);
-            Js.Mesh(Geo.Plane(2 * GL, .7f).RotateY(sg > 0 ? -Mathf.PI / 2 : Mathf.PI / 2).ToMesh("pierścień LED"), ledRing, root, sg * (GE - .21f), u, 0, false, "Pierścień LED");
+            Js.Mesh(Geo.Plane(2 * GE + 1, .7f).RotateY(sg > 0 ? Mathf.PI : 0).ToMesh("pierścień LED"), ledRing, root, 0, galleryY, sg * (GL - .21f), false, "Pierścień LED");
+            Box("Galeria", new Vector3(sg * GE, galleryY, 0), new Vector3(.4f, 1.2f, 2 * GL), walkMat, false);
+            Js.Mesh(Geo.Plane(2 * GL, .7f).RotateY(sg > 0 ? -Mathf.PI / 2 : Mathf.PI / 2).ToMesh("pierścień LED"), ledRing, root, sg * (GE - .21f), galleryY, 0, false, "Pierścień LED");
         }
         hallEnd = GE;
         // ściany hali z teksturą pilastrów i okien
@@ -447,16 +447,16 @@ public class Arena
                 Box("Lampa", new Vector3(x, 18, z), new Vector3(1.6f, .15f, 1.6f), highMat, false);
 
         // ---- flagi drużyn na ścianach bocznych i telebim nad boiskiem
-        const float BB = 13f;
+        const float JUMBO_Y = 13f;
         // The wall flags go at least 4.5 m above the gallery, and never lower than the jumbotron
         // height.
-        float BOARD_H = Mathf.Max(u + 4.5f, BB);
+        float BOARD_H = Mathf.Max(galleryY + 4.5f, JUMBO_Y);
         wallFlagL = FlagQuad(new Vector3(-39.9f, BOARD_H, 0), new Vector3(-1, 0, 0), 9f, 6f);
         wallFlagR = FlagQuad(new Vector3(39.9f, BOARD_H, 0), new Vector3(1, 0, 0), 9f, 6f);
         // Hidden until Recolor finds a flag texture for the team on that side.
         wallFlagL.enabled = wallFlagR.enabled = false;
         // The jumbotron is a 5.2 m cube, so each face lies 2.6 m from its centre.
-        Box("Telebim", new Vector3(0, BB, 0), new Vector3(5.2f, 2.6f, 5.2f), Js.Mat(Js.Hex(0x0c0f15), 0.5f), false);
+        Box("Telebim", new Vector3(0, JUMBO_Y, 0), new Vector3(5.2f, 2.6f, 5.2f), Js.Mat(Js.Hex(0x0c0f15), 0.5f), false);
         {
             for (int f = 0; f < 4; f++)
             {
@@ -477,7 +477,7 @@ public class Arena
                 jumbo.Add(jf);
 
                 // punkt ściany telebimu w układzie 512×256 px
-                Vector3 Xy(float cx, float cy) { return new Vector3(0, BB, 0) + n * 2.61f + right * ((cx - 256) * (5.2f / 512f)) + Vector3.up * ((128 - cy) * (5.2f / 512f)); }
+                Vector3 Xy(float cx, float cy) { return new Vector3(0, JUMBO_Y, 0) + n * 2.61f + right * ((cx - 256) * (5.2f / 512f)) + Vector3.up * ((128 - cy) * (5.2f / 512f)); }
             }
         }
     }

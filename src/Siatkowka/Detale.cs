@@ -55,7 +55,7 @@ namespace Siatkowka
             float s = 22f;
             float fx = u * s, fy = v * s;
             int cx = Mathf.FloorToInt(fx), cy = Mathf.FloorToInt(fy);
-            float mindist = 0f;
+            float pore = 0f;
             for (int j = -1; j <= 1; j++)
                 for (int i = -1; i <= 1; i++)
                 {
@@ -68,11 +68,11 @@ namespace Siatkowka
                     float d = ((fx - ox) * (fx - ox) + (fy - oy) * (fy - oy)) / (r * r);
                     // Keeps the strongest Gaussian falloff, not a sum, so overlapping pores do not
                     // darken twice.
-                    mindist = Mathf.Max(mindist, Mathf.Exp(-d * 2.0f));
+                    pore = Mathf.Max(pore, Mathf.Exp(-d * 2.0f));
                 }
             float micro = Noise(u, v, 48, 3) * 0.5f + Noise(u, v, 96, 5) * 0.3f;
             float fine = Mathf.Pow(Mathf.Abs(Noise(u * 0.6f + v * 0.2f, v, 12, 9) - 0.5f) * 2f, 0.3f);
-            return micro * 0.45f - mindist * 0.8f + fine * 0.15f;
+            return micro * 0.45f - pore * 0.8f + fine * 0.15f;
         }
 
         // ---- siatka: oczka przesunięte co drugi wiersz ----------------------

@@ -133,9 +133,9 @@ namespace Siatkowka
                 for (int ix = 0; ix <= wSeg; ix++)
                 {
                     float u = (float)ix / wSeg;
-                    float px = phiStart + u * phiLength, th = thetaStart + v * thetaLength;
+                    float phi = phiStart + u * phiLength, th = thetaStart + v * thetaLength;
                     // At th = 0 this is the top pole (0, r, 0). u = 0 points toward −X.
-                    Vector3 p = new Vector3(-r * Mathf.Cos(px) * Mathf.Sin(th), r * Mathf.Cos(th), r * Mathf.Sin(px) * Mathf.Sin(th));
+                    Vector3 p = new Vector3(-r * Mathf.Cos(phi) * Mathf.Sin(th), r * Mathf.Cos(th), r * Mathf.Sin(phi) * Mathf.Sin(th));
                     idx[iy, ix] = g.Add(p, p.normalized, new Vector2(u, 1 - v));
                 }
             }

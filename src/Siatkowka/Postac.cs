@@ -333,7 +333,7 @@ namespace Siatkowka
             // Falls back to the first UV set when UV2 is missing or does not match the vertex
             // count.
             var uv2 = bm.uv2 != null && bm.uv2.Length == bm.vertexCount ? bm.uv2 : bm.uv;
-            var koszUv = (shirtSmr as SkinnedMeshRenderer)?.transform ?? shirtSmr.transform;
+            var shirtTf = shirtSmr.transform;
 
             // Osie postaci w przestrzeni świata.
             var f = model.rotation * this.S.Forward; var u = model.rotation * this.S.Up;
@@ -351,7 +351,7 @@ namespace Siatkowka
                 int used = 0;
                 for (int i = 0; i < v.Length; i++)
                 {
-                    var d = koszUv.TransformPoint(v[i]) - center;
+                    var d = shirtTf.TransformPoint(v[i]) - center;
                     // Skips vertices more than 3 cm behind the plate, so the back of the shirt is
                     // not fitted into the front number and the reverse.
                     if (Vector3.Dot(d, f) * faceSign < -0.03f) continue;
@@ -388,18 +388,18 @@ namespace Siatkowka
                 float totalW = num.Length * hRect + (num.Length - 1) * gap;
                 // The bounding box starts inverted (min 1, max 0) so the first projected corner
                 // sets it.
-                float mn = 1, mz = 0, ma = 1, mb = 0;
+                float uMin = 1, uMax = 0, vMin = 1, vMax = 0;
                 var ext = new[] { new Vector2(-totalW / 2, -wRect / 2), new Vector2(totalW / 2, -wRect / 2),
                                   new Vector2(-totalW / 2, wRect / 2), new Vector2(totalW / 2, wRect / 2) };
                 foreach (var c in ext)
                 {   // rzuty rogów na przestrzeń UV płytki: bbox wyznacza obszar rasteryzacji
                     float uu = (float)(cx[0] * c.x + cx[1] * c.y + cx[2]), vv = (float)(cu[0] * c.x + cu[1] * c.y + cu[2]);
-                    mn = Mathf.Min(mn, uu); mz = Mathf.Max(mz, uu); ma = Mathf.Min(ma, vv); mb = Mathf.Max(mb, vv);
+                    uMin = Mathf.Min(uMin, uu); uMax = Mathf.Max(uMax, uu); vMin = Mathf.Min(vMin, vv); vMax = Mathf.Max(vMax, vv);
                 }
                 // One extra pixel on each side of the bounding box covers the rounding at the
                 // edges; the range is clamped to the texture.
-                int x0 = Mathf.Clamp(Mathf.FloorToInt(mn * S) - 1, 0, S - 1), x1 = Mathf.Clamp(Mathf.CeilToInt(mz * S) + 1, 0, S - 1);
-                int y0 = Mathf.Clamp(Mathf.FloorToInt(ma * S) - 1, 0, S - 1), y1 = Mathf.Clamp(Mathf.CeilToInt(mb * S) + 1, 0, S - 1);
+                int x0 = Mathf.Clamp(Mathf.FloorToInt(uMin * S) - 1, 0, S - 1), x1 = Mathf.Clamp(Mathf.CeilToInt(uMax * S) + 1, 0, S - 1);
+                int y0 = Mathf.Clamp(Mathf.FloorToInt(vMin * S) - 1, 0, S - 1), y1 = Mathf.Clamp(Mathf.CeilToInt(vMax * S) + 1, 0, S - 1);
                 for (int py = y0; py <= y1; py++)
                 for (int px = x0; px <= x1; px++)
                 {
@@ -407,8 +407,8 @@ namespace Siatkowka
                     // constants, Cramer's rule on the 2x2 system [cx0 cx1; cu0 cu1] recovers the
                     // plate coordinates (a, b); det was checked to be nonzero above.
                     double su = (px + 0.5) / S - cx[2], sv = (py + 0.5) / S - cu[2];
-                    float xPare = (float)((su * cu[1] - sv * cx[1]) / det), yPare = (float)((cx[0] * sv - cu[0] * su) / det);
-                    float x = xPare + totalW / 2, y = yPare;
+                    float plateX = (float)((su * cu[1] - sv * cx[1]) / det), plateY = (float)((cx[0] * sv - cu[0] * su) / det);
+                    float x = plateX + totalW / 2, y = plateY;
                     if (x < 0 || x > totalW || Mathf.Abs(y) > wRect / 2) continue;
                     // ci is the digit slot and cp the position inside it; a point inside the gap
                     // or beyond the last digit stays transparent.

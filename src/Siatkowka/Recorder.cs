@@ -85,7 +85,7 @@ public class Recorder
             frames[o++] = st.idleT;
             frames[o++] = st.vf;
             frames[o++] = st.vl;
-            frames[o++] = st.v28W;
+            frames[o++] = st.holdW;
         }
         frames[o++] = ballJs.x;
         frames[o++] = ballJs.y;
@@ -190,7 +190,7 @@ public class Recorder
                     idleT = L(m + 4),
                     vf = L(m + 5),
                     vl = L(m + 6),
-                    v28W = L(m + 7),
+                    holdW = L(m + 7),
                 };
             }
             if (!inactive)

@@ -32,7 +32,7 @@ namespace Siatkowka
         static readonly Dictionary<string, (float start, float take, float cont, float land, float len)> KEYS =
             new Dictionary<string, (float, float, float, float, float)>
         {
-            // A value of -1 means "no key": MapTime skips those points, because jd adds only times
+            // A value of -1 means "no key": MapTime skips those points, because AddPoint adds only times
             // that keep increasing.
             ["parada_lewo"]  = (0.45f, -1f, 1.23f, -1f, 2.60f),
             ["parada_prawo"] = (0.45f, -1f, 1.23f, -1f, 2.60f),
@@ -151,8 +151,8 @@ namespace Siatkowka
             // the pose does not depend on where the character stands in the world.
             float H(string at) { return Vector3.Dot(tr.InverseTransformPoint(S.Bone(at).position), S.Up); }
             // korekta kierunku: oś bioder w pozie gotowości względem osi Left postaci
-            var S2 = Get("gotowosc") ?? clips.Values.First();
-            var c2 = AnimationClipPlayable.Create(g, S2.clip);
+            var readyClip = Get("gotowosc") ?? clips.Values.First();
+            var c2 = AnimationClipPlayable.Create(g, readyClip.clip);
             outp.SetSourcePlayable(c2);
             c2.SetTime(0); g.Evaluate(0); g.Evaluate(0);
             // The hip axis runs from the right thigh to the left thigh, is flattened onto the
@@ -233,7 +233,7 @@ namespace Siatkowka
             public float idleT;       // czas pętli stania
             public float vf, vl;      // prędkość w przód/bok — do miksu biegów
             public bool idleStance;
-            public float v28W;        // waga pozy sprzed ewaluacji (akcja bez klipu)
+            public float holdW;       // waga pozy sprzed ewaluacji (akcja bez klipu)
         }
         public State state;
         PlayableGraph graph;
@@ -257,12 +257,12 @@ namespace Siatkowka
             bool hasCont = def.Ev.TryGetValue("contact", out var evC);
             float mtake = c.takeoff, mcont = c.contact, dland = c.land, dlen = c.len;
             if (KEYS.TryGetValue(c.name, out var km)) { mtake = km.take; mcont = km.cont; dland = km.land; dlen = km.len; }
-            if (hasTake && mtake > 0) jd(ev, mtake, ref m);
-            if (hasCont && mcont > 0) jd(evC, mcont, ref m);
+            if (hasTake && mtake > 0) AddPoint(ev, mtake, ref m);
+            if (hasCont && mcont > 0) AddPoint(evC, mcont, ref m);
             // Landing is placed 0.9 of the takeoff-to-contact span after contact; with takeoff 0.3
             // s and contact 0.5 s it falls at 0.68 s of action time.
-            if (hasTake & hasCont && dland > 0) jd(evC + (evC - ev) * 0.9f, dland, ref m);
-            jd(def.Dur, dlen, ref m);
+            if (hasTake & hasCont && dland > 0) AddPoint(evC + (evC - ev) * 0.9f, dland, ref m);
+            AddPoint(def.Dur, dlen, ref m);
             // If only the end point was added, the whole action maps linearly onto the clip and
             // the key start offset is ignored.
             if (m.src.Count < 2) return Mathf.Clamp(t / def.Dur * c.len, 0, c.len);
@@ -278,7 +278,7 @@ namespace Siatkowka
         /// past the last point. The map stays strictly increasing, so the Lerp below never divides
         /// by zero.
         /// </summary>
-        static void jd(float a, float s, ref TimeMap m) { if (a > m.src[m.src.Count - 1] + 1e-3f && s > m.dst[m.dst.Count - 1] + 1e-3f) { m.src.Add(a); m.dst.Add(s); } }
+        static void AddPoint(float a, float s, ref TimeMap m) { if (a > m.src[m.src.Count - 1] + 1e-3f && s > m.dst[m.dst.Count - 1] + 1e-3f) { m.src.Add(a); m.dst.Add(s); } }
 
         static float Smooth(float x) { return x * x * (3 - 2 * x); }
 
@@ -314,7 +314,7 @@ namespace Siatkowka
             float hold = a != null && name == null ? Mathf.Clamp01(Mathf.Min(a.t / 0.1f, (a.def.Dur - a.t) / 0.15f)) : 0;
             // The held-pose weight rises at once but falls by at most 7 per second, so leaving a
             // clipless action eases back to the graph's pose over about 0.14 s.
-            st.v28W = hold > st.v28W ? hold : Mathf.Max(hold, st.v28W - dt * 7f);
+            st.holdW = hold > st.holdW ? hold : Mathf.Max(hold, st.holdW - dt * 7f);
             var side = new Vector3(fwd.z, 0, -fwd.x);
             st.vf = Vector3.Dot(vel, fwd);
             st.vl = Vector3.Dot(vel, side);
@@ -389,12 +389,12 @@ namespace Siatkowka
                 mixer.SetInputWeight(i, w[i] * (1 - aw));
             }
             if (act.IsValid()) mixer.SetInputWeight(LOCO.Length, aw);
-            bool cm = st.v28W > 1e-3f;
+            bool held = st.holdW > 1e-3f;
             // The pose set outside the graph is saved before evaluation and blended back in
             // afterwards by the held weight, so the graph does not overwrite it.
-            if (cm) Snapshot();
+            if (held) Snapshot();
             graph.Evaluate(0);
-            if (cm) BlendBack(Smooth(Mathf.Clamp01(st.v28W)));
+            if (held) BlendBack(Smooth(Mathf.Clamp01(st.holdW)));
             if (!noLook) Look(st, headPitch, headYaw, aw);
         }
         void Look(State st, float pitch, float yaw, float aw)
@@ -404,7 +404,7 @@ namespace Siatkowka
             var he = S.Bone("Head"); var ne = S.Bone("Neck");
             // The head turns less during an action, at least 40% of the normal amount, and not at
             // all while a held pose is at full weight.
-            float k = (1 - aw * 0.6f) * (1 - Mathf.Clamp01(st.v28W));   // słabszy obrót głowy w czasie akcji
+            float k = (1 - aw * 0.6f) * (1 - Mathf.Clamp01(st.holdW));   // słabszy obrót głowy w czasie akcji
             // The neck takes 30% of the turn and the head 70%. Each rotation is applied on top of
             // the evaluated pose, so it has to come after graph.Evaluate.
             Quaternion Q(float kk) { return Quaternion.AngleAxis(HEAD_YAW * yaw * Mathf.Rad2Deg * kk * k, up) * Quaternion.AngleAxis(HEAD_PITCH * pitch * Mathf.Rad2Deg * kk * k, lf); }
@@ -425,8 +425,8 @@ namespace Siatkowka
         {
             for (int i = 0; i < bones.Length; i++)
                 bones[i].localRotation = Quaternion.Slerp(bones[i].localRotation, snapRot[i], w);
-            var he = P.S.Bone("Hips");
-            he.localPosition = Vector3.Lerp(he.localPosition, snapHips, w);
+            var hips = P.S.Bone("Hips");
+            hips.localPosition = Vector3.Lerp(hips.localPosition, snapHips, w);
         }
     }
 }

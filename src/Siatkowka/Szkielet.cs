@@ -155,10 +155,10 @@ namespace Siatkowka
             float ls = Enhanced ? Mathf.Clamp((p[6] - 1.3f) * 0.3f, 0f, 0.42f) + Mathf.Clamp(p[7], 0f, 1.2f) * 0.12f : 0f;
             float rs = Enhanced ? Mathf.Clamp((p[9] - 1.3f) * 0.3f, 0f, 0.42f) + Mathf.Clamp(p[10], 0f, 1.2f) * 0.12f : 0f;
             // wysunięcie barków w przód/tył (tylko Enhanced)
-            float sp = Enhanced ? Mathf.Clamp(p[6] * 0.1f, -0.1f, 0.22f) : 0f;
-            float r = Enhanced ? Mathf.Clamp(p[9] * 0.1f, -0.1f, 0.22f) : 0f;
-            W["LeftShoulder"] = spine2 * R(ls, Vector3.forward) * Ry(-sp);
-            W["RightShoulder"] = spine2 * R(-rs, Vector3.forward) * Ry(r);
+            float lPro = Enhanced ? Mathf.Clamp(p[6] * 0.1f, -0.1f, 0.22f) : 0f;
+            float rPro = Enhanced ? Mathf.Clamp(p[9] * 0.1f, -0.1f, 0.22f) : 0f;
+            W["LeftShoulder"] = spine2 * R(ls, Vector3.forward) * Ry(-lPro);
+            W["RightShoulder"] = spine2 * R(-rs, Vector3.forward) * Ry(rPro);
             W["Neck"] = spine2 * YXZ(0.3f * headPitch, 0.3f * headYaw, 0);
             W["Head"] = spine2 * YXZ(headPitch, headYaw, 0);
             W["LeftArm"] = spine2 * XYZ(-p[6], 0, p[7]);
