@@ -79,7 +79,7 @@ namespace Siatkowka {
 			arena.SetJumbotron(match.teams, match.score, match.sets);
 		}
 
-		void OnTrainerEvent(string name, Trening.Ev2 d) {
+		void OnTrainerEvent(string name, Trening.TrainingEv d) {
 			if (name == "drillStart")
 				ShowCard("Ćwiczenie " + (d.index + 1) + " z " + d.total, d.drill.name,
 					touch ? d.drill.goalTouch : d.drill.goal, 4.5f);

@@ -176,7 +176,7 @@ public class Kariera
     /// <summary>
     /// A season has 14 rounds.
     /// </summary>
-    public bool SeasonOver { get { return round >= 14; } }
+    public bool SeasonOver { get { return round >= Liga.ROUNDS; } }
 
     public List<string> StartOffers()
     {

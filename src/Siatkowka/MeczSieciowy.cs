@@ -215,9 +215,9 @@ namespace Siatkowka
                 // More than 20 values would spill into the next athlete.
                 Array.Copy(P.cur, 0, f, o + 7, 20);
             }
-            var out_ = new byte[SIZE * 4];
-            Buffer.BlockCopy(f, 0, out_, 0, out_.Length);
-            return out_;
+            var bytes = new byte[SIZE * 4];
+            Buffer.BlockCopy(f, 0, bytes, 0, bytes.Length);
+            return bytes;
         }
 
         // GOŚĆ: reset buforów i kolejki; timing ataku brany z ramek gospodarza

@@ -212,7 +212,7 @@ public class PolaczenieNatywne : Polaczenie
             if (pair != null)
             {
                 // typ kandydata wskazanego przez parę (lokalny / zdalny)
-                string iw(string key)
+                string CandidateType(string key)
                 {
                     if (pair.Dict.TryGetValue(key, out var id)
                         && stats.TryGetValue((string)id, out var c)
@@ -220,7 +220,7 @@ public class PolaczenieNatywne : Polaczenie
                         return (string)t;
                     return null;
                 }
-                var ks = new[] { iw("localCandidateId"), iw("remoteCandidateId") };
+                var ks = new[] { CandidateType("localCandidateId"), CandidateType("remoteCandidateId") };
                 // Priority relay > srflx > prflx > host: the most indirect side decides. "host"
                 // needs only a known local type; "" means the type could not be read.
                 kind = ks.Contains("relay") ? "relay" : ks.Contains("srflx") ? "srflx" : ks.Contains("prflx") ? "prflx" : ks[0] != null ? "host" : "";

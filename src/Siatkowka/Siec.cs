@@ -309,7 +309,7 @@ namespace Siatkowka
             // A frame is treated as JSON only if it starts with '{' and is not exactly 1488 bytes,
             // so a state buffer of that size is never parsed as text even when its first byte
             // happens to be '{'. Empty frames go to onState.
-            bool json = data.Length != 1488 && data.Length > 0 && data[0] == '{';
+            bool json = data.Length != MeczSieciowy.SIZE * 4 && data.Length > 0 && data[0] == '{';
             if (!json) { onState?.Invoke(data); return; }    // 1488 b: stan gry
             // tekstowe: ping/pong
             Dictionary<string, object> m;
@@ -358,7 +358,7 @@ namespace Siatkowka
                     ["polaczenie"] = type, ["ping"] = (double)Rtt }, null);
         }
 
-        public float Rtt { get { return rtts.Count > 0 ? Mathf.Round((float)rtts.Average()) : 0; } }
+        public float Rtt { get { return rtts.Count > 0 ? Mathf.Round(rtts.Average()) : 0; } }
 
         // ---------- pętla ----------
 

@@ -42,7 +42,7 @@ public class Trening {
     /// scored.
     /// </summary>
     public class Result { public float score; public int reps; }
-    public class Ev2 {
+    public class TrainingEv {
         public float points, score;
         public string label;
         public int rep, reps;
@@ -52,7 +52,7 @@ public class Trening {
     }
 
     readonly Match match;
-    readonly List<Action<string, Ev2>> listeners = new List<Action<string, Ev2>>();
+    readonly List<Action<string, TrainingEv>> listeners = new List<Action<string, TrainingEv>>();
     public bool active;
     public int drill, rep;
     string repState = "done"; // 'wait' | 'live' | 'done'
@@ -132,11 +132,11 @@ public class Trening {
         muzzle = new Vector3(pos.x, h + 0.55f, pos.z) + dir * 0.85f;
     }
 
-    public void On(Action<string, Ev2> fn) => listeners.Add(fn);
+    public void On(Action<string, TrainingEv> fn) => listeners.Add(fn);
     /// <summary>
     /// Iterates over a copy, so a listener can add listeners during Emit.
     /// </summary>
-    void Emit(string name, Ev2 d) { foreach (var fn in listeners.ToArray()) fn(name, d); }
+    void Emit(string name, TrainingEv d) { foreach (var fn in listeners.ToArray()) fn(name, d); }
 
     public Drill Cur => DRILLS[drill];
 
@@ -184,7 +184,7 @@ public class Trening {
                         (d.id == "attack" && r >= 1 && r <= 3);
             m.SetInactive(cpu.order[r], !show);
         }
-        Emit("drillStart", new Ev2 { index = i, drill = d, total = DRILLS.Length });
+        Emit("drillStart", new TrainingEv { index = i, drill = d, total = DRILLS.Length });
         SetupRep(3.2f);          // fireAt liczone z time, a pauza zamraża time
     }
 
@@ -246,11 +246,11 @@ public class Trening {
             // One of the athletes in rotation slots 0, 4 or 5 is picked at random.
             var a = new[] { 0, 4, 5 }.Select(r => m.teams[0].order[r]).ToArray()[UnityEngine.Random.Range(0, 3)];
             var t = a.pos;
-            float an = Cfg.Rand(0, Mathf.PI * 2), d2 = Cfg.Rand(1.3f, 2.8f);
+            float an = Cfg.Rand(0, Mathf.PI * 2), dist = Cfg.Rand(1.3f, 2.8f);
             // The target sits 1.3–2.8 m from that athlete in a random direction, then is clamped
             // to x from -8.6 to -3.5 and z from -4.2 to 4.2.
-            t.x = Cfg.Clamp(t.x + Mathf.Cos(an) * d2, -8.6f, -3.5f);
-            t.z = Cfg.Clamp(t.z + Mathf.Sin(an) * d2, -4.2f, 4.2f);
+            t.x = Cfg.Clamp(t.x + Mathf.Cos(an) * dist, -8.6f, -3.5f);
+            t.z = Cfg.Clamp(t.z + Mathf.Sin(an) * dist, -4.2f, 4.2f);
             defTarget = t;
             warn.localPosition = new Vector3(t.x, 0.022f, t.z);
             warn.gameObject.SetActive(true);
@@ -290,9 +290,9 @@ public class Trening {
         } else if (id == "defense") {
             var to = defTarget;
             to.y = 0.105f;
-            var dn2 = new Vector3(to.x - from.x, 0, to.z - from.z).normalized;
+            var dn = new Vector3(to.x - from.x, 0, to.z - from.z).normalized;
             warn.gameObject.SetActive(false);
-            m.MachineShot(from, to, 0.6f, Vector3.Cross(Vector3.up, dn2) * 30, 1, 3, "spike", 0, true);
+            m.MachineShot(from, to, 0.6f, Vector3.Cross(Vector3.up, dn) * 30, 1, 3, "spike", 0, true);
         }
     }
 
@@ -368,15 +368,15 @@ public class Trening {
             rep++;
         }
         int reps = Cur.reps;
-        Emit("rep", new Ev2 { points = points, label = label, rep = rep, reps = reps, score = row.score });
+        Emit("rep", new TrainingEv { points = points, label = label, rep = rep, reps = reps, score = row.score });
         // Once rep reaches Cur.reps the flow is: rep message, 1.8 s later drillDone, 2.6 s later
         // the next drill or trainingDone after the last one.
         if (rep >= reps) {
             Later(1.8f, () => {
-                Emit("drillDone", new Ev2 { index = drill, drill = Cur, score = row.score, reps = reps });
+                Emit("drillDone", new TrainingEv { index = drill, drill = Cur, score = row.score, reps = reps });
                 if (drill + 1 < DRILLS.Length) Later(2.6f, () => BeginDrill(drill + 1));
                 else Later(2.6f, () => {
-                    Emit("trainingDone", new Ev2 { results = results });
+                    Emit("trainingDone", new TrainingEv { results = results });
                     machine.gameObject.SetActive(false);
                     zone.gameObject.SetActive(false);
                 });
