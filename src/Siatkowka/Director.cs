@@ -204,20 +204,19 @@ namespace Siatkowka
                     // Moves sideways toward the middle only when the attacker is more than 0.5
                     // from the centre line; otherwise there is no offset.
                     float offZ = a0.pos.z > 0.5f ? -1f : (a0.pos.z < -0.5f ? 1f : 0f);
-                    var jump = a0.pos;
-                    P = jump - ahead * 3.6f; P.z += offZ * 0.9f; P.y = 3.1f + a0.feetY * 0.6f;
+                    P = a0.pos - ahead * 3.6f; P.z += offZ * 0.9f; P.y = 3.1f + a0.feetY * 0.6f;
                     L = new Vector3(-a0.side * 4.2f, 0.9f + a0.feetY * 0.4f, a0.pos.z * 0.35f);
                     fov_ = 56f; speed = 7f; break;
                 }
                 case "blockBehind":
                 {
                     var a0 = shotData.blocker;
-                    var mates = shotData.attacker;
+                    var attacker = shotData.attacker;
                     if (a0 == null) { shot = "tv"; return ComputeShot(dt, out P, out L); }
                     var ahead = new Vector3(-a0.side, 0, 0);
                     P = a0.pos - ahead * 3.4f; P.y = 2.7f;
-                    var target = new Vector3(mates != null ? mates.pos.x * 0.6f : -a0.side * 2f,
-                        2.6f, mates != null ? mates.pos.z * 0.7f + a0.pos.z * 0.3f : a0.pos.z);
+                    var target = new Vector3(attacker != null ? attacker.pos.x * 0.6f : -a0.side * 2f,
+                        2.6f, attacker != null ? attacker.pos.z * 0.7f + a0.pos.z * 0.3f : a0.pos.z);
                     L = Vector3.LerpUnclamped(target, b, 0.3f);
                     fov_ = 60f; speed = 6f; break;
                 }

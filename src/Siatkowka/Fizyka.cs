@@ -34,11 +34,11 @@ namespace Siatkowka
             var spin = st.spin;
             var sp = v.magnitude;
             // The drag term is quadratic: its magnitude is 0.0125·|v|², opposing v.
-            var a = new Vector3(0f, -9.81f, 0f) - 0.0125f * sp * v;
+            var a = new Vector3(0f, -PHYS.g, 0f) - PHYS.drag * sp * v;
             // spin: force = k * omega x v (Magnusa)
-            a.x += 0.0055f * (spin.y * v.z - spin.z * v.y);
-            a.y += 0.0055f * (spin.z * v.x - spin.x * v.z);
-            a.z += 0.0055f * (spin.x * v.y - spin.y * v.x);
+            a.x += PHYS.magnus * (spin.y * v.z - spin.z * v.y);
+            a.y += PHYS.magnus * (spin.z * v.x - spin.x * v.z);
+            a.z += PHYS.magnus * (spin.x * v.y - spin.y * v.x);
             if (st.wobble > 0f)
             {
                 var len = Cfg.Hypot(v.x, v.z);
@@ -67,7 +67,7 @@ namespace Siatkowka
             st.age += dt;
         }
 
-        public static BallState Simulate(BallState st, float T, float h = 1f / 240f)
+        public static BallState Simulate(BallState st, float T, float h = PHYS.substep)
         {
             var t = 0f;
             // The 1e-6 tolerance stops a float remainder from adding a near-zero extra step. The
@@ -90,7 +90,7 @@ namespace Siatkowka
             // The first guess is the drag-free ballistic solution. Each pass adds the miss divided
             // by T, and it stops after 14 passes or within about 3 mm.
             var v = (to - from) / T;
-            v.y += 0.5f * 9.81f * T;
+            v.y += 0.5f * PHYS.g * T;
             for (var it = 0; it < 14; it++)
             {
                 probe.p = from; probe.v = v; probe.spin = spin; probe.wobble = 0f; probe.age = 0f;
@@ -119,10 +119,10 @@ namespace Siatkowka
         }
 
         public static Prediction? PredictLanding(BallState st) =>
-            Predict(st, 7f, (s, t) => s.p.y <= 0.105f);
+            Predict(st, 7f, (s, t) => s.p.y <= PHYS.ballR);
 
         public static Prediction? PredictDescent(BallState st, float h, float side) =>
-            Predict(st, 7f, (s, t) => (s.v.y < 0f && s.p.y <= h && s.p.x * side > 0f) || s.p.y <= 0.105f);
+            Predict(st, 7f, (s, t) => (s.v.y < 0f && s.p.y <= h && s.p.x * side > 0f) || s.p.y <= PHYS.ballR);
 
         /// <summary>Stan piłki za zadany czas T.</summary>
         public static Prediction? PredictAt(BallState st, float T) =>

@@ -15,10 +15,10 @@ namespace Siatkowka
         /// image.
         /// </summary>
         private static readonly Klip[] KLIPY = {
-            new Klip { name = "spike", jump = 0.95f, label = "Atak", film = new[] { 0.14f, 0.30f, 0.48f, 0.60f, 0.70f, 0.78f, 0.92f, 1.05f, 1.22f, 1.40f } },
+            new Klip { name = "spike", jump = ATHLETE.spikeJump, label = "Atak", film = new[] { 0.14f, 0.30f, 0.48f, 0.60f, 0.70f, 0.78f, 0.92f, 1.05f, 1.22f, 1.40f } },
             new Klip { name = "spikeQuick", jump = 0.85f, label = "Atak – krótka", film = new[] { 0.05f, 0.14f, 0.24f, 0.32f, 0.50f, 0.74f, 0.90f } },
-            new Klip { name = "serveJump", jump = 0.75f, label = "Zagrywka z wyskoku", film = new[] { 0.30f, 0.55f, 0.80f, 0.98f, 1.10f, 1.22f, 1.33f, 1.45f, 1.59f, 1.80f } },
-            new Klip { name = "block", jump = 0.62f, label = "Blok",       film = new[] { 0.12f, 0.28f, 0.42f, 0.54f, 0.72f, 0.95f } },
+            new Klip { name = "serveJump", jump = ATHLETE.serveJump, label = "Zagrywka z wyskoku", film = new[] { 0.30f, 0.55f, 0.80f, 0.98f, 1.10f, 1.22f, 1.33f, 1.45f, 1.59f, 1.80f } },
+            new Klip { name = "block", jump = ATHLETE.blockJump, label = "Blok",       film = new[] { 0.12f, 0.28f, 0.42f, 0.54f, 0.72f, 0.95f } },
             new Klip { name = "set",      jump = 0f, label = "Wystawa",    film = new[] { 0.12f, 0.28f, 0.42f, 0.55f, 0.75f } },
             new Klip { name = "bump",     jump = 0f, label = "Przyjęcie",  film = new[] { 0.10f, 0.24f, 0.38f, 0.50f, 0.70f } },
             new Klip { name = "dive",       jump = 0f, label = "Obrona – rzut", film = new[] { 0.20f, 0.42f, 0.70f, 1.00f, 1.30f } },
@@ -43,10 +43,10 @@ namespace Siatkowka
         private Transform ballMesh;
         private int next;
         /// <summary>
-        /// t is the contact point, T the action time of contact, v0 the incoming velocity and spin
-        /// the outgoing velocity. Null means no ball for the current clip.
+        /// contactPos is the contact point, T the action time of contact, v0 the incoming velocity and
+        /// vOut the outgoing velocity. Null means no ball for the current clip.
         /// </summary>
-        private (Vector3 t, float T, Vector3 v0, Vector3 spin)? ballPath;
+        private (Vector3 contactPos, float T, Vector3 v0, Vector3 vOut)? ballPath;
         private GUIStyle style;
         private bool filming;
 
@@ -65,7 +65,7 @@ namespace Siatkowka
             new Arena(Arena.ARENAS[0], cam);
 
             var mat = Js.Mat(Js.Hex("#f7c800"), 0.45f);
-            ballMesh = Js.Mesh(Geo.Sphere(0.105f, 28, 18).ToMesh("piłka"), mat, null,
+            ballMesh = Js.Mesh(Geo.Sphere(PHYS.ballR, 28, 18).ToMesh("piłka"), mat, null,
                 0, 0f, 0f, true, "Piłka");
 
             pol = MakeAthlete("POL", -1f, 197, "POL-0", 16);
@@ -75,13 +75,13 @@ namespace Siatkowka
 
             // The loop stops one short of the end because each flag reads the following argument
             // as its output directory.
-            var a0 = Environment.GetCommandLineArgs();
-            for (var i = 0; i < a0.Length - 1; i++)
+            var args = Environment.GetCommandLineArgs();
+            for (var i = 0; i < args.Length - 1; i++)
             {
                 // Setting filming stops Update from driving the scene, so only the coroutine
                 // advances the athlete.
-                if (a0[i] == "-film") { filming = true; StartCoroutine(Film(a0[i + 1])); }
-                if (a0[i] == "-klipy") { filming = true; StartCoroutine(Klipy(a0[i + 1])); }
+                if (args[i] == "-film") { filming = true; StartCoroutine(Film(args[i + 1])); }
+                if (args[i] == "-klipy") { filming = true; StartCoroutine(Klipy(args[i + 1])); }
             }
         }
 
@@ -117,12 +117,12 @@ namespace Siatkowka
             {
                 // This is the takeoff speed that reaches height jump under gravity 9.81, v0 =
                 // sqrt(2gh). For the spike, jump 0.95 gives about 4.32 m/s.
-                var v0 = Mathf.Sqrt(2 * 9.81f * k.jump);
+                var v0 = Mathf.Sqrt(2 * PHYS.g * k.jump);
                 var tt = c - to;
                 // This is the height above the floor at contact time after takeoff, clamped to 0
                 // once the body would have landed. With tt = 0.3 it is 4.32*0.3 - 0.44, about 0.85
                 // m.
-                altitude = Math.Max(0f, v0 * tt - 0.5f * 9.81f * tt * tt);
+                altitude = Math.Max(0f, v0 * tt - 0.5f * PHYS.g * tt * tt);
             }
             var fwd = A.Forward;
             // This is the horizontal perpendicular to fwd, used to turn the clip's local contact
@@ -134,12 +134,12 @@ namespace Siatkowka
             // arrives steeper and slightly from the side.
             var vIn = k.name == "spike" ? -fwd * 1.2f + 3.5f * Vector3.down + right * 0.6f
                     : -fwd * 3f + 2.5f * Vector3.down;
-            // These vectors are the outgoing velocity after contact, not an angular rate. BallAt
-            // uses them as the linear speed for dt >= 0.
-            var spin = k.name == "spike" ? fwd * 14f + 5f * Vector3.down
+            // These vectors are the outgoing velocity after contact. BallAt uses them as the linear
+            // speed for dt >= 0.
+            var vOut = k.name == "spike" ? fwd * 14f + 5f * Vector3.down
                      : k.name == "block" ? -fwd * 4f + 2f * Vector3.down
                      : fwd * 1.5f + 6f * Vector3.up;
-            ballPath = (start, c, vIn, spin);
+            ballPath = (start, c, vIn, vOut);
         }
 
         private Vector3 BallAt(Athlete A)
@@ -147,11 +147,11 @@ namespace Siatkowka
             // With no planned path or no running action, the ball is parked 5 m below the floor,
             // out of view.
             if (!(ballPath.HasValue && A.action != null)) return new Vector3(0, -5, 0);
-            var (t, T, v0, spin) = ballPath.Value;
+            var (contactPos, T, v0, vOut) = ballPath.Value;
             var dt = A.action.t - T;
-            // Before contact the ball moves in a straight line back along v0, and it reaches t
-            // exactly at dt = 0. After contact it follows a ballistic arc from t.
-            return dt < 0 ? t + v0 * dt : t + spin * dt + Vector3.down * (0.5f * 9.81f * dt * dt);
+            // Before contact the ball moves in a straight line back along v0, and it reaches
+            // contactPos exactly at dt = 0. After contact it follows a ballistic arc from contactPos.
+            return dt < 0 ? contactPos + v0 * dt : contactPos + vOut * dt + Vector3.down * (0.5f * PHYS.g * dt * dt);
         }
 
         private void StartClip(Athlete A, Klip k)

@@ -105,7 +105,7 @@ namespace Siatkowka
             }
         }
 
-        System.Collections.Generic.IEnumerable<Button> AllButtons() { yield return action; foreach (Button b in small) yield return b; }
+        IEnumerable<Button> AllButtons() { yield return action; foreach (Button b in small) yield return b; }
 
         void Layout()
         {
@@ -230,7 +230,7 @@ namespace Siatkowka
             {
                 // Hiding the controls releases every held code so no action stays stuck down while
                 // nothing is visible.
-                foreach (var v2 in held.Values) { if (v2.b != null) v2.b.down = false; Release(v2.code); }
+                foreach (var entry in held.Values) { if (entry.b != null) entry.b.down = false; Release(entry.code); }
                 held.Clear(); aimId = stickId = -1; stickOn = false; touchMove = Vector2.zero;
             }
         }
