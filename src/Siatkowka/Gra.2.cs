@@ -487,9 +487,8 @@ namespace Siatkowka {
 			Match m = match;
 			int us = m.userTeam;
 			if (started && recorder.playing && !paused) return "replay";
-			bool netG = net.Active;
 			// Skipping the prep phase is offered only offline and while no line replay is waiting.
-			if (started && !paused && !netG && pendingLine == null && match.CanSkipPrep) return "skip";
+			if (started && !paused && !net.Active && pendingLine == null && match.CanSkipPrep) return "skip";
 			// Checks run in priority order: replay, then skip, then idle, and the action contexts
 			// are reached only when the user is in active control.
 			if (!started || us < 0 || m.assist >= 2 || recorder.playing || paused || (trainer.active && trainer.RepState == "done"))

@@ -36,8 +36,8 @@ namespace Siatkowka
                 if (m.serving == i) Circle(new Vector2(r.xMax - u * 0.35f, r.y + u * 0.5f), u * 0.14f, Js.Hex(0xFFD23F));
             }
             if (speedTimer > 0 && speedText != null) Label(new Rect(H * 0.03f, H * 0.03f + u * 2.2f, u * 9f, u), speedText, sSmall);
-            Label(new Rect(W - H * 0.62f, H * AIM_PX, H * 0.4f, H * 0.04f), director.Label, sSmall);
-            Label(new Rect(W - H * 0.2f, H * AIM_PX, H * 0.18f, H * 0.04f), fps + " FPS", sSmall);
+            Label(new Rect(W - H * 0.62f, H * 0.02f, H * 0.4f, H * 0.04f), director.Label, sSmall);
+            Label(new Rect(W - H * 0.2f, H * 0.02f, H * 0.18f, H * 0.04f), fps + " FPS", sSmall);
             if (toastTimer > 0 && !string.IsNullOrEmpty(toastText))
             {
                 var cc = toastKind == "good" ? Js.Hex(0x6DFF8A) : toastKind == "bad" ? Js.Hex(0xFF6A6A) : Color.white;
@@ -245,7 +245,7 @@ namespace Siatkowka
         void DrawPick(float W, float H)
         {
             var box = Panel(W, H, Mathf.Min(W * 0.92f, H * 1.7f), H * 0.86f);
-            Label(new Rect(box.x, box.y + H * AIM_PX, box.width, H * 0.06f), pickOnline ? "Mecz ze znajomym · " + siec.peer : "Mecz towarzyski", sBig);
+            Label(new Rect(box.x, box.y + H * 0.02f, box.width, H * 0.06f), pickOnline ? "Mecz ze znajomym · " + siec.peer : "Mecz towarzyski", sBig);
             var teams = Teams.DB;
             float cw = box.width * 0.42f, lh = H * 0.055f;
             for (int side = 0; side < 2; side++)
@@ -286,7 +286,7 @@ namespace Siatkowka
         void DrawSettings(float W, float H)
         {
             var box = Panel(W, H, H * 1.25f, H * 0.96f);
-            Label(new Rect(box.x, box.y + H * AIM_PX, box.width, H * 0.06f), "Ustawienia", sBig);
+            Label(new Rect(box.x, box.y + H * 0.02f, box.width, H * 0.06f), "Ustawienia", sBig);
             float y = box.y + H * 0.12f, rh = H * 0.08f, bw = box.width * 0.84f, bx = box.x + box.width * 0.08f;
             // Set points cycle 25 → 15 → 5 → 25 and are stored at once under "punkty".
             if (GUI.Button(new Rect(bx, y, bw, rh), "Set do " + setPoints + " punktów", sBtn)) { setPoints = setPoints == 25 ? 15 : setPoints == 15 ? 5 : 25; PlayerPrefs.SetInt("punkty", setPoints); }

@@ -24,11 +24,11 @@ namespace Siatkowka
             // trzy równe kolumny z przerwami
             float colW = p.width * 0.3f, rowH = H * 0.058f;
             float top = p.y + H * 0.15f;
-            // There are three columns of 0.3 width with AIM_PX gaps. The card takes whatever width
+            // There are three columns of 0.3 width with 0.02 gaps. The card takes whatever width
             // remains after the third gap.
-            float x1 = p.x + p.width * AIM_PX;
-            float x2 = x1 + colW + p.width * AIM_PX;
-            float x3 = x2 + colW + p.width * AIM_PX;
+            float x1 = p.x + p.width * 0.02f;
+            float x2 = x1 + colW + p.width * 0.02f;
+            float x3 = x2 + colW + p.width * 0.02f;
 
             Label(new Rect(x1, top - H * 0.045f, colW, H * 0.04f), "Na boisku", sMid);
             Label(new Rect(x2, top - H * 0.045f, colW, H * 0.04f), "Rezerwowi", sMid);
@@ -51,7 +51,7 @@ namespace Siatkowka
                 }
                 // świeżość
                 Fill(new Rect(r.x, r.yMax - 3, r.width * (1f - a.fatigue), 3), Color.Lerp(Js.Hex(0xff5a5a), Js.Hex(0x6dff8a), 1f - a.fatigue));
-                Label(new Rect(r.x + H * 0.01f, r.y, r.width - H * AIM_PX, r.height), $"P{i + 1}  {a.number} {a.name} · {ROLE_SHORT[a.role]} · {Teams.Overall(a.player)}", sSmall);
+                Label(new Rect(r.x + H * 0.01f, r.y, r.width - H * 0.02f, r.height), $"P{i + 1}  {a.number} {a.name} · {ROLE_SHORT[a.role]} · {Teams.Overall(a.player)}", sSmall);
             }
             // rezerwa
             for (int i = 0; i < t.bench.Count; i++)
@@ -72,11 +72,11 @@ namespace Siatkowka
                     if (ok && m.Substitute(u, subOut, v)) { subOut = null; cardAthlete = null; cardPlayer = null; }
                     else { cardPlayer = v; cardAthlete = null; }
                 }
-                Label(new Rect(r.x + H * 0.01f, r.y, r.width - H * AIM_PX, r.height), $"{v.number} {v.name} · {ROLE_SHORT[v.role]} · {Teams.Overall(v)}", sSmall);
+                Label(new Rect(r.x + H * 0.01f, r.y, r.width - H * 0.02f, r.height), $"{v.number} {v.name} · {ROLE_SHORT[v.role]} · {Teams.Overall(v)}", sSmall);
             }
 
             // karta wybranego zawodnika
-            DrawPlayerCard(new Rect(x3, top - H * 0.045f, p.xMax - x3 - p.width * AIM_PX, p.height * 0.74f), cardPlayer, cardAthlete);
+            DrawPlayerCard(new Rect(x3, top - H * 0.045f, p.xMax - x3 - p.width * 0.02f, p.height * 0.74f), cardPlayer, cardAthlete);
 
             if (GUI.Button(new Rect(p.x + p.width * 0.35f, p.yMax - H * 0.1f, p.width * 0.3f, H * 0.075f), "Wróć do gry", sBtn)) CloseSubs();
         }
@@ -90,9 +90,7 @@ namespace Siatkowka
             float y = r.y + H * 0.01f, rowH = H * 0.034f;
             Label(new Rect(r.x, y, r.width, H * 0.045f), $"{p.number} · {p.name}", sMid, Js.Hex(0xffd23f));
             y += H * 0.045f;
-            var roleText = Teams.ROLE_NAMES[p.role];
-            var infoText = " · ocena " + Teams.Overall(p);
-            Label(new Rect(r.x, y, r.width, rowH), roleText + infoText + (p.age > 0 ? $" · {p.age} lat" : ""), sSmall);
+            Label(new Rect(r.x, y, r.width, rowH), Teams.ROLE_NAMES[p.role] + " · ocena " + Teams.Overall(p) + (p.age > 0 ? $" · {p.age} lat" : ""), sSmall);
             y += rowH;
             // The jump runs from about 78 cm at jmp 0 to about 101 cm at jmp 99, since 0.95 × 1.06
             // × 100 = 100.7.
@@ -226,7 +224,7 @@ namespace Siatkowka
                 // XP is awarded only for training started from the career.
                 if (n != "trainingDone" || !careerTraining) return;
                 // Training XP is 20 + 6 per point. For example, 10 points give 80 XP.
-                int s = Mathf.RoundToInt(System.Linq.Enumerable.Sum(d.results, r => r.score));
+                int s = Mathf.RoundToInt(d.results.Sum(r => r.score));
                 CareerXp(20 + s * 6, $"Trening: {s} pkt");
             });
         }

@@ -21,8 +21,8 @@ public partial class Gra : MonoBehaviour
         // gives 1 + 5 % 3 = 3.
         Arena.Def arena = fix.Item3 ? Arena.ARENAS[0] : Arena.ARENAS[1 + kariera.round % (Arena.ARENAS.Length - 1)];
         StartGame(0, mine.team, opp, arena, -1, new[] { mine.starters, null }, new[] { mine.libero, null });
-        // These flags are set after StartGame, presumably so that any reset inside it cannot clear
-        // them; matchXp and the last spike/block then start from zero for this match.
+        // These flags are set after StartGame, which clears careerMatch and leagueMatch; matchXp
+        // and the last spike/block then start from zero for this match.
         careerMatch = true;
         careerReturn = true;
         leagueMatch = true;
@@ -38,15 +38,15 @@ public partial class Gra : MonoBehaviour
         int mine = pts.mine, opp = pts.opp;
         bool win = mine > opp;
         // The simulated result is counted before FinishRound. Fixture() is also read before
-        // FinishRound, because FinishRound presumably moves the round on and the opponent name
-        // would then belong to the next fixture.
+        // FinishRound, because FinishRound moves the round on and the opponent name would then
+        // belong to the next fixture.
         kariera.matches++;
         if (win) kariera.wins++;
         var fix = kariera.Fixture();
         string oppName = (fix.Item3 ? fix.away : fix.home).name;
         kariera.FinishRound(mine, opp);
-        // Simulating gives less experience than a simulated win: 35 for a win, 20 for a loss.
-        CareerXp((win ? 35 : 20), "Symulacja: " + kariera.Club.name + " – " + oppName + " " + mine + ":" + opp);
+        // Simulating gives less experience than playing the match: 35 for a win, 20 for a loss.
+        CareerXp(win ? 35 : 20, "Symulacja: " + kariera.Club.name + " – " + oppName + " " + mine + ":" + opp);
         // If this was the last round, the end-of-season summary opens at once.
         CheckSeasonEnd();
     }
@@ -136,7 +136,7 @@ public partial class Gra : MonoBehaviour
         Label(new Rect(mx, y, want, H * 0.03f), "Mecze " + K.matches + " (wygrane " + K.wins + ") · punkty " + K.pts + " · ataki " + K.attacks + " · bloki " + K.blocks + " · asy " + K.aces + " · obrony " + K.digs, sTiny, Js.Hex(0x9FB3D1));
 
         // przyciski akcji w trzech rzędach
-        float bh = H * 0.066f, bw = want * 0.32f, gap = want * AIM_PX;
+        float bh = H * 0.066f, bw = want * 0.32f, gap = want * 0.02f;
         float by = panel.yMax - bh * 3 - H * 0.03f;
         if (GUI.Button(new Rect(mx, by, bw, bh), "Zagraj mecz", sBtn)) StartLeagueMatch();
         if (GUI.Button(new Rect(mx + bw + gap, by, bw, bh), "Symuluj mecz", sSmallBtn)) SimulateLeagueMatch();
@@ -165,7 +165,7 @@ public partial class Gra : MonoBehaviour
         // Messages are only drawn while careerMsgTimer is positive and the list is not empty. The
         // panel height grows with the number of messages.
         if (careerMsgTimer <= 0 || careerMsgs.Count == 0) return;
-        var r = new Rect(panel.xMax + H * 0.03f, H * 0.05f, W - panel.xMax - H * 0.06f, H * 0.05f * careerMsgs.Count + H * AIM_PX);
+        var r = new Rect(panel.xMax + H * 0.03f, H * 0.05f, W - panel.xMax - H * 0.06f, H * 0.05f * careerMsgs.Count + H * 0.02f);
         Fill(r, new Color(0.05f, 0.2f, 0.1f, 0.9f));
         for (int i = 0; i < careerMsgs.Count; i++)
             Label(new Rect(r.x, r.y + H * 0.01f + i * H * 0.05f, r.width, H * 0.05f), careerMsgs[i], sSmall, Js.Hex(0x6DFF8A));
@@ -177,7 +177,7 @@ public partial class Gra : MonoBehaviour
         Rect panel;
         Side(W, H, out panel);
         var K = kariera;
-        float mx = panel.x + panel.width * 0.05f, want = panel.width * 0.9f, y = panel.y + H * AIM_PX;
+        float mx = panel.x + panel.width * 0.05f, want = panel.width * 0.9f, y = panel.y + H * 0.02f;
         Label(new Rect(panel.x, y, panel.width, H * 0.06f), title, sBig, Js.Hex(0xFFD23F)); y += H * 0.07f;
         Label(new Rect(mx, y, want, H * 0.07f), text, sTiny); y += H * 0.08f;
         // Each offered code must match a club in K.Clubs, otherwise First throws. The ranking
@@ -314,7 +314,7 @@ public partial class Gra : MonoBehaviour
 
     void OnStatsEvent(string name, Ev d)
     {
-        var Ms = match; int u = Ms.userTeam;
+        var m = match; int u = m.userTeam;
         // Statistics are only counted when BeginMatchStats set them up for a human team. Spectated
         // or unprepared matches are ignored.
         if (matchStats == null || u < 0) return;
@@ -334,7 +334,7 @@ public partial class Gra : MonoBehaviour
             // so this assumes exactly two teams, 0 and 1. Clearing matchStats stops a repeated
             // matchOver from sending the result twice.
             var stats = new Dictionary<string, object>(matchStats) { ["mecze"] = 1d, ["wygrane"] = d.winner == u ? 1d : 0d,
-                ["sety_w"] = (double)Ms.sets[u], ["sety_p"] = (double)Ms.sets[1 - u] };
+                ["sety_w"] = (double)m.sets[u], ["sety_p"] = (double)m.sets[1 - u] };
             konto.AddResult(stats); matchStats = null;
         }
     }

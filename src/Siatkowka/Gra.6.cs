@@ -145,7 +145,7 @@ namespace Siatkowka
       };
       foreach (var rw in rows)
       {
-        Label(new Rect(r.x + H * AIM_PX, y, r.width * 0.6f, row), rw.Item1, sTiny);
+        Label(new Rect(r.x + H * 0.02f, y, r.width * 0.6f, row), rw.Item1, sTiny);
         Label(new Rect(r.x + r.width * 0.6f, y, r.width * 0.38f, row), rw.Item2, sSmall);
         y += row;
       }
@@ -316,14 +316,13 @@ namespace Siatkowka
       if (GUI.Button(new Rect(c.x + c.width * 0.35f, c.yMax - H * 0.09f, c.width * 0.3f, H * 0.07f), "Wróć", sBtn)) screen = "menu";
     }
 
-    private void InvitePeerImpl(string nick)
+    private void InvitePeer(string nick)
     {
       // While the network session is busy the click is ignored and the screen does not change.
       if (siec.Busy) return;
       siec.InvitePeer(nick);
       screen = "siec";
     }
-    private void InvitePeer(string nick) { InvitePeerImpl(nick); }
 
     // ------------------------------------------------------------ ranking ---
     private void OpenRanking()

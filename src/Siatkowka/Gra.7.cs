@@ -38,8 +38,7 @@ public partial class Gra : MonoBehaviour {
                      : new[] { "#", "Gracz", "Mecze", "Wygrane", "Ze znaj." };
     for (int i = 0; i < H2.Length; i++) Label(new Rect(L + C * X[i], y, C * 0.2f, H * 0.04f), H2[i], sTiny, Js.Hex(0x9fb3d1));
     y += H * 0.04f;
-    var lst2 = rank != null ? (Json.Arr(rank, "wiersze") ?? new List<object>()) : new List<object>();
-    var rows = lst2.ToList();
+    var rows = (rank != null ? (Json.Arr(rank, "wiersze") ?? new List<object>()) : new List<object>()).ToList();
     var ja = rank != null ? Json.Obj(rank, "ja") : null;
     // When the player's own row is not among the listed rows, a null separator row and then their
     // row are appended; the drawing loop shows the null as "…".
@@ -224,7 +223,7 @@ public partial class Gra : MonoBehaviour {
     Label(new Rect(box.x, box.y + H * 0.09f, box.width, H * 0.05f), siec.peer, sMid, Js.Hex(0xffd23f));
     string st = siec.state; bool waiting = st == "czekam" || st == "laczenie";
     // The spinner moves six frames per second through the four characters.
-    Label(new Rect(box.x + box.width * 0.05f, box.y + H * 0.16f, box.width * 0.9f, H * 0.1f), siec.Status + (waiting ? "  " + "◐◓◑◒"[(int)(Time.unscaledTime * 6) % 4] : ""), sSmall, st == "blad" ? Js.Hex(0xff6a6a) : (Color?)Color.white);
+    Label(new Rect(box.x + box.width * 0.05f, box.y + H * 0.16f, box.width * 0.9f, H * 0.1f), siec.Status + (waiting ? "  " + "◐◓◑◒"[(int)(Time.unscaledTime * 6) % 4] : ""), sSmall, st == "blad" ? Js.Hex(0xff6a6a) : Color.white);
     float y = box.y + H * 0.28f;
     if (st == "polaczono") {
       // Colour bands: below 60 ms green, below 120 ms yellow, above that red; 0 stays white.

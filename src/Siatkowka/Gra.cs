@@ -211,23 +211,23 @@ namespace Siatkowka {
       // motion doesn't shift them: after a 55 km/h spike, six frames are taken at 0, 0.08 … 0.40
       // s.
       match.On((n, d) => {
-        float em = UnityEngine.Time.unscaledTime;
-        if (n == "prep") for (int mI = 1; mI <= 4; mI++) shots.Add((em + 0.5f * mI, "marsz", true));
-        if (n == "prep" || n == "serveReady" || n == "point") UnityEngine.Debug.Log($"[Siatkowka] faza {n} t={em:0.00}");
-        if (n == "spike" && d.kmh >= 55) for (int sI = 0; sI < 6; sI++) shots.Add((em + 0.08f * sI, "atak", false));
+        float now = Time.unscaledTime;
+        if (n == "prep") for (int mI = 1; mI <= 4; mI++) shots.Add((now + 0.5f * mI, "marsz", true));
+        if (n == "prep" || n == "serveReady" || n == "point") UnityEngine.Debug.Log($"[Siatkowka] faza {n} t={now:0.00}");
+        if (n == "spike" && d.kmh >= 55) for (int sI = 0; sI < 6; sI++) shots.Add((now + 0.08f * sI, "atak", false));
         // The first four spikes each also give one large cover-sized frame.
-        if (n == "spike" && okladki < 4) { okladki++; shots.Add((em + 0.04f, "okladka", false)); }
-        if (n == "bounce") for (int bI = 0; bI < 4; bI++) shots.Add((em + 0.12f * bI, "upadek", false));
+        if (n == "spike" && okladki < 4) { okladki++; shots.Add((now + 0.04f, "okladka", false)); }
+        if (n == "bounce") for (int bI = 0; bI < 4; bI++) shots.Add((now + 0.12f * bI, "upadek", false));
         // Run-up shots follow the attacker for at most six sets, nine frames each from 0.45 s to
         // 1.49 s after the set.
         if (n == "set" && d.attacker != null && przegladRozbieg < 6) { przegladRozbieg++; przegladAtt = d.attacker;
-          for (int sI = 0; sI < 9; sI++) shots.Add((em + 0.45f + 0.13f * sI, "rozbieg", true)); }
-        if ((n == "net" || n == "netcord")) for (int nI = 0; nI < 4; nI++) shots.Add((em + 0.06f * nI, "siatka", false));
+          for (int sI = 0; sI < 9; sI++) shots.Add((now + 0.45f + 0.13f * sI, "rozbieg", true)); }
+        if (n == "net" || n == "netcord") for (int nI = 0; nI < 4; nI++) shots.Add((now + 0.06f * nI, "siatka", false));
       });
     }
     void UpdatePrzeglad() {
       if (przegladDir == null) return;
-      float real = UnityEngine.Time.unscaledTime;
+      float real = Time.unscaledTime;
       // A plain frame every 2 s; the closest same-side pair found in that window is logged and
       // then reset to 9.
       if (real >= przegladNext) {
@@ -249,11 +249,11 @@ namespace Siatkowka {
       // One time only, 2.5 s in: spike, bounce and net effects are fired on purpose so their
       // frames are captured even if play never produces them.
       if (!fxTested && real > 2.5f) { fxTested = true;
-        UnityEngine.Vector3 pT = match.Server().pos + match.Server().Forward * 1.2f;
-        efekty.OnSpike(pT + UnityEngine.Vector3.up * 0.5f, 1f, true);
-        efekty.OnBounce(new UnityEngine.Vector3(pT.x, 0, pT.z), 10);
+        Vector3 pT = match.Server().pos + match.Server().Forward * 1.2f;
+        efekty.OnSpike(pT + Vector3.up * 0.5f, 1f, true);
+        efekty.OnBounce(new Vector3(pT.x, 0, pT.z), 10);
         for (int eI = 0; eI < 6; eI++) shots.Add((real + 0.05f + 0.2f * eI, "efekt", true));
-        arena.NetHit(new UnityEngine.Vector3(0, 1.95f, 1.2f), 0.22f);
+        arena.NetHit(new Vector3(0, 1.95f, 1.2f), 0.22f);
         for (int nI = 0; nI < 5; nI++) shots.Add((real + 0.04f + 0.07f * nI, "siatka", true));
         shots.Add((real + 0.6f, "sedzia", true));
         // stałe ujęcia: ławka, sędzia liniowy, trybuny, hala, drugi sędzia
@@ -266,31 +266,31 @@ namespace Siatkowka {
         Camera cm = cam;
         if (ui) {
           var at = (mode == "rozbieg" && przegladAtt != null) ? przegladAtt : match.Server();
-          UnityEngine.Vector3 facing = at.Forward;
+          Vector3 facing = at.Forward;
           // The side direction is the facing turned 90° in the ground plane; the camera sits 3.6 m
           // along it (7 m for run-ups) and 1.2 m forward.
-          UnityEngine.Vector3 alongS = new UnityEngine.Vector3(-facing.z, 0, facing.x); // bok 90°
-          UnityEngine.Vector3 look = new UnityEngine.Vector3(at.pos.x, 1.05f + at.feetY * 0.8f, at.pos.z);
+          Vector3 alongS = new Vector3(-facing.z, 0, facing.x); // bok 90°
+          Vector3 look = new Vector3(at.pos.x, 1.05f + at.feetY * 0.8f, at.pos.z);
           if (mode == "rozbieg") {
             // The run-up uses a fixed view along the court, looking 2.2 m from the net on the
             // attacker's side.
-            facing = new UnityEngine.Vector3(-at.side, 0, 0); alongS = new UnityEngine.Vector3(0, 0, 1);
+            facing = new Vector3(-at.side, 0, 0); alongS = new Vector3(0, 0, 1);
             look.x = at.side * 2.2f;
           }
           if (mode == "sedzia") {
-            look = new UnityEngine.Vector3(0f, 2.75f, -6.25f); facing = new UnityEngine.Vector3(0, 0, 1); alongS = new UnityEngine.Vector3(0.25f, 0, 0.6f); }
+            look = new Vector3(0f, 2.75f, -6.25f); facing = new Vector3(0, 0, 1); alongS = new Vector3(0.25f, 0, 0.6f); }
           if (mode == "siatka") {
-            look = new UnityEngine.Vector3(0, 1.9f, 1.2f); facing = new UnityEngine.Vector3(1, 0, 0); alongS = new UnityEngine.Vector3(0.6f, 0, 1).normalized;
+            look = new Vector3(0, 1.9f, 1.2f); facing = new Vector3(1, 0, 0); alongS = new Vector3(0.6f, 0, 1).normalized;
           }
           // Positions are worked out in game coordinates and turned into Unity space only at the
           // end, both for position and for aim.
-          side.transform.position = Js.ToUnity(look + alongS * (mode == "rozbieg" ? 7f : 3.6f) + facing * 1.2f + UnityEngine.Vector3.up * 0.15f);
+          side.transform.position = Js.ToUnity(look + alongS * (mode == "rozbieg" ? 7f : 3.6f) + facing * 1.2f + Vector3.up * 0.15f);
           side.transform.LookAt(Js.ToUnity(look));
-          (UnityEngine.Vector3 at, UnityEngine.Vector3 pos)? fixKam = mode == "lawka" ? (at: new UnityEngine.Vector3(-5.0f, 0.8f, 8.2f), pos: new UnityEngine.Vector3(-3.5f, 1.6f, 3.2f))
-            : mode == "liniowy" ? (at: new UnityEngine.Vector3(-10.6f, 1.2f, -5.9f), pos: new UnityEngine.Vector3(-7.5f, 1.7f, -3.6f))
-            : mode == "trybuny" ? (at: new UnityEngine.Vector3(0f, 3.5f, -15f), pos: new UnityEngine.Vector3(4f, 2.2f, -2f))
-            : mode == "hala" ? (at: new UnityEngine.Vector3(0, 2, 0), pos: new UnityEngine.Vector3(22f, 14f, 16f))
-            : mode == "sedzia2" ? (at: new UnityEngine.Vector3(0, 1.3f, 6.2f), pos: new UnityEngine.Vector3(1.5f, 1.6f, 2.2f)) : default((UnityEngine.Vector3, UnityEngine.Vector3)?);
+          (Vector3 at, Vector3 pos)? fixKam = mode == "lawka" ? (at: new Vector3(-5.0f, 0.8f, 8.2f), pos: new Vector3(-3.5f, 1.6f, 3.2f))
+            : mode == "liniowy" ? (at: new Vector3(-10.6f, 1.2f, -5.9f), pos: new Vector3(-7.5f, 1.7f, -3.6f))
+            : mode == "trybuny" ? (at: new Vector3(0f, 3.5f, -15f), pos: new Vector3(4f, 2.2f, -2f))
+            : mode == "hala" ? (at: new Vector3(0, 2, 0), pos: new Vector3(22f, 14f, 16f))
+            : mode == "sedzia2" ? (at: new Vector3(0, 1.3f, 6.2f), pos: new Vector3(1.5f, 1.6f, 2.2f)) : default((Vector3 at, Vector3 pos)?);
           if (fixKam != null) { side.transform.position = Js.ToUnity(fixKam.Value.pos);
             side.transform.LookAt(Js.ToUnity(fixKam.Value.at)); }
           cm = side; }
