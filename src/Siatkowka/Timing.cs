@@ -7,7 +7,7 @@ namespace Siatkowka
     public static class TIMING
     {
         /// <summary>
-        /// Fraction of the jump time at which a spike makes contact.
+        /// Action time, in seconds, at which the quick spike makes contact.
         /// </summary>
         public const float spikeContact = 0.74f;   // peak of the jump: hit at height
         public const float blockPeak = 0.54f;
