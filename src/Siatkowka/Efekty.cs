@@ -212,11 +212,17 @@ public class Efekty
         slowHold = Mathf.Max(slowHold, hold);
     }
 
+    /// <summary>
+    /// Shake decays as e^(-9t); an amplitude of 0.1 drops below 0.001 after about 0.51 s,
+    /// which ends it.
+    /// </summary>
+    private float ShakeNow => shake * Mathf.Exp(-shakeT * 9f);
+
     private void Shake(float a)
     {
         // The stronger of the shake as decayed so far and the new one wins, and the decay clock
         // restarts from zero.
-        shake = Mathf.Max(shake * Mathf.Exp(-shakeT * 9f), a);
+        shake = Mathf.Max(ShakeNow, a);
         shakeT = 0f;
     }
 
@@ -248,9 +254,7 @@ public class Efekty
         if (shake > 0.001f)
         {
             shakeT += dtReal;
-            // Shake decays as e^(-9t); an amplitude of 0.1 drops below 0.001 after about 0.51 s,
-            // which ends it.
-            var a = shake * Mathf.Exp(-shakeT * 9f);
+            var a = ShakeNow;
             lastShake = new Vector3(Mathf.PerlinNoise(shakeT * 37f, 0.3f) - 0.5f,
                                     Mathf.PerlinNoise(0.7f, shakeT * 41f) - 0.5f, 0f) * 2f * a;
             // The offset is added to the camera position each frame and is never taken back, so
